@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Threading.Tasks;
+using System.Windows;
+using RenmeLin.Common;
+using RenmeLin.Maintenance;
+using RenmeLin.Models;
+
+namespace RenmeLin.Client.Lib {
+
+  public class ClosestServerEventArgs : EventArgs {
+
+    public ClosestServerStatus Status { get; private set; }
+    /// <summary>
+    /// Set only when Status is SUCCESS.
+    /// </summary>
+    public List<VPNServer> FastestBlock { get; private set; }
+
+    public ClosestServerEventArgs() {}
+
+    public ClosestServerEventArgs(ClosestServerStatus _status) {
+      Status = _status;
+    }
+
+    public ClosestServerEventArgs(ClosestServerStatus _status, List<VPNServer> _block) {
+      Status = _status;
+      FastestBlock = _block;
+    }
+  }
+
+  public class ClosestServerManager {
+    private static ClosestServerManager singletonInstance;
+
+    public static ClosestServerManager GetInstance() {
+      if (singletonInstance == null) {
+        singletonInstance = new ClosestServerManager();
+      }
+
+      return singletonInstance;
+    }
+
+    public delegate void ClosestServerStatusChanged(Object sender, ClosestServerEventArgs e);
+    public event ClosestServerStatusChanged OnClosestServerStatusChanged;
+
+    private void RaiseClosestServerStatusChanged(ClosestServerEventArgs args) {
+      // Stored before handlers run, so a handler reading CurrentStatus sees the new value.
+      CurrentStatus = args.Status;
+      if (OnClosestServerStatusChanged != null) {
+        OnClosestServerStatusChanged(this, args);
+      }
+    }
+
+    public ClosestServerStatus CurrentStatus { get; set; }
+
+    public bool IsEnabled() {
+      return Utils.PingEvdaLix();
+    }
+
+    public void OrderByPing(Dictionary<string, List<VPNServer>> vpnBlocks) {
+      RaiseClosestServerStatusChanged(new ClosestServerEventArgs(ClosestServerStatus.ISBUSY));
+      Logger.Log("Started pinging servers", Logger.LogType.INFO);
+
+      List<VPNServer> results = new List<VPNServer>();
+
+      //Task for each Block
+      List<Task<PingReply>> tasks = new List<Task<PingReply>>();
+      foreach(string key in vpnBlocks.Keys) {
+        vpnBlocks[key].ForEach(delegate(VPNServer block) {
+          block.CountryCode = key;
+        });
+        // Only the first server of each block is pinged; it stands for the whole block.
+        tasks.Add(PingAsync(vpnBlocks[key].FirstOrDefault(), results));
+      }
+
+      try {
+        // Returns as soon as any one ping finishes, whether it succeeded or not. If that first
+        // ping failed, results can still be empty here and ERROR is raised.
+        Task.WaitAny(tasks.ToArray());
+      } catch(AggregateException) {
+        Logger.Log("Ping failed for server", Logger.LogType.ERROR);
+      }
+      Logger.Log("Done pinging servers", Logger.LogType.INFO);
+
+      if(results != null && results.Count > 0) {
+        // The first successful reply is taken as the fastest, and its block is found by matching
+        // that Host against each block's first server.
+        RaiseClosestServerStatusChanged(new ClosestServerEventArgs(ClosestServerStatus.SUCCESS, vpnBlocks.Values.FirstOrDefault(a => a[0].Host == results.FirstOrDefault().Host)));
+      }
+      else { RaiseClosestServerStatusChanged(new ClosestServerEventArgs(ClosestServerStatus.ERROR)); }
+    }
+
+    private Task<PingReply> PingAsync(VPNServer server, List<VPNServer> result) {
+      var tcs = new TaskCompletionSource<PingReply>();
+      var ping = new Ping();
+      ping.PingCompleted += (obj, e) => {
+        // Only successful replies record a round-trip time and join results. The task completes
+        // for every outcome, so a failed ping still counts as finished for WaitAny.
+        if(e.Reply != null && e.Reply.Status == IPStatus.Success) {
+          server.Ping = e.Reply.RoundtripTime;
+          result.Add(server);
+        }
+        tcs.SetResult(e.Reply);
+      };
+
+      // This overload uses Ping's default timeout of five seconds.
+      ping.SendAsync(server.Host, null);
+      return tcs.Task;
+    }
+  }
+}

@@ -1,0 +1,15 @@
+namespace RenmeLin.Installer.Ress {
+    public class LocalizedStrings {
+        /// <summary>
+        /// Static, so every LocalizedStrings instance returns the same Strings object.
+        /// </summary>
+        private static Strings resource1 = new Strings();
+
+        public LocalizedStrings() {
+        }
+
+        public Strings Strings {
+            get { return resource1; }
+        }
+    }
+}

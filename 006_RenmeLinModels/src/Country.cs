@@ -1,0 +1,51 @@
+using System.Runtime.Serialization;
+
+namespace RenmeLin.Models
+{
+    /// <summary>
+    /// Only members marked DataMember are serialized, so IPAddress is never written or restored by
+    /// the data contract serializer.
+    /// </summary>
+    [DataContract(Name = "Country")]
+    [KnownType(typeof(string))]
+    public class Country
+    {
+        public string IPAddress
+        {
+            get;
+            private set;
+        }
+
+        [DataMember]
+        public int Index
+        {
+            get;
+            private set;
+        }
+
+        [DataMember]
+        public string Name
+        {
+            get;
+            private set;
+        }
+
+        [DataMember]
+        public string Code
+        {
+            get;
+            private set;
+        }
+
+        /// <summary>
+        /// Parameters are assigned in order index, code, name, while the callers pass code before
+        /// name.
+        /// </summary>
+        public Country(int index, string _code, string _name)
+        {
+            this.Index = index;
+            this.Code = _code;
+            this.Name = _name;
+        }
+    }
+}
