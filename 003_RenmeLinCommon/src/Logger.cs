@@ -251,7 +251,22 @@ namespace RenmeLin.Common {
             PRIVACY,
             OTHER,
             SCRAMBLEBEAR,
-            FIREWALL
+            FIREWALL,
+            Network,
+            Warning,
+            Error,
+            Verbose,
+            ASSERT,
+            TASK_MNGR,
+            Debug,
+            Info,
+            Init,
+            Variable,
+            Constant,
+            Limbo,
+            Success,
+            Fatal,
+            VPN_EVENT
         }
 
 

@@ -5,6 +5,8 @@ using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using RenmeLin.Installer.Model;
 
+[assembly: BootstrapperApplication(typeof(RenmeLin.Installer.Bootstrapper))]
+
 namespace RenmeLin.Installer
 {
     /// <summary>

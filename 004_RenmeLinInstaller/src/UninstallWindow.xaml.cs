@@ -19,6 +19,7 @@ namespace RenmeLin.Installer
         {
             InitializeComponent();
             DataContext = new Configuration();
+            ucUninstall.OnNextPressed += OnUninstallNextPressed;
             MouseLeftButtonDown += new MouseButtonEventHandler(UninstallWindow_MouseLeftButtonDown);
         }
 

@@ -21,6 +21,7 @@ namespace RenmeLin.Installer
         {
             InitializeComponent();
             DataContext = new Configuration();
+            ucUpgrade.OnNextPressed += OnUpgradeNextPressed;
             Loaded += new RoutedEventHandler(UpgradeWindow_Loaded);
             MouseLeftButtonDown += new MouseButtonEventHandler(UpgradeWindow_MouseLeftButtonDown);
         }

@@ -1,19 +1,19 @@
 namespace RenmeLin.Models
 {
     /// <summary>
-    /// Values are implicit from 0 upward, CONNECTED being 0; inserting or reordering members shifts
+    /// Values are implicit from 0 upward, Connected being 0; inserting or reordering members shifts
     /// the numbers of those that follow.
     /// </summary>
     public enum VPNStatus : int
     {
-        CONNECTED,
-        DISCONNECTED,
-        CONNECTING,
-        RECONNECTING,
-        DISCONNECTING,
-        WAITING,
-        REAUTH,
-        ERROR
+        Connected,
+        None,
+        Connecting,
+        Reconnecting,
+        Disconnecting,
+        Configuring,
+        AuthFailure,
+        Error
     }
 
     public enum DnsLog : int
@@ -27,7 +27,8 @@ namespace RenmeLin.Models
     {
         Normal,
         Inclusion,
-        Exclusion
+        Exclusion,
+        Off
     }
 
     /// <summary>

@@ -21,6 +21,10 @@ namespace RenmeLin.Installer.UserControls {
             }
         }
 
+        protected void RaiseNextPressed() {
+            RaiseNextPressed(EventArgs.Empty);
+        }
+
         // Back pressed event
         public delegate void BackPressed(object sender, EventArgs e);
         public event BackPressed OnBackPressed;
@@ -32,6 +36,10 @@ namespace RenmeLin.Installer.UserControls {
                 // We'll invoke it with some data.
                 OnBackPressed(this, e);
             }
+        }
+
+        protected void RaiseBackPressed() {
+            RaiseBackPressed(EventArgs.Empty);
         }
 
         /// <summary>
