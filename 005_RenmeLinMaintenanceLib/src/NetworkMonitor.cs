@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Threading;
 using System.Threading.Tasks;
 using RenmeLin.Common;
@@ -14,6 +15,8 @@ namespace RenmeLin.Maintenance.Lib
         private const int DEFAULT_COUNT = 5;
         private const int DEFAULT_WAIT_SEC = 10;
         private const int DEFAULT_RESTART_SEC = 3;
+        // The appSettings key "ProbeUrl" points the navigation test elsewhere.
+        private static readonly string PROBE_URL = ConfigurationManager.AppSettings["ProbeUrl"] ?? "https://www.google.com";
         private int _count;
         #endregion
 
@@ -70,10 +73,10 @@ namespace RenmeLin.Maintenance.Lib
 
                 var successOperation = true;
                 switch (OpenVPNManager.GetInstance().CurrentStatus) {
-                    case VPNStatus.CONNECTED:
+                    case VPNStatus.Connected:
                         successOperation = VpnConnected();
                         break;
-                    case VPNStatus.DISCONNECTED:
+                    case VPNStatus.None:
                         /**
                          * The 'IsRunning' field in the firewall must be false if the monitor has been requested to disconnect.
                          * This is important to assure that the user can continue navigating when the right status application shuts down without receiving the final 'stop' request.
@@ -98,7 +101,7 @@ namespace RenmeLin.Maintenance.Lib
         ///   and if persist the DNS for the enabled networks should be restored.
         /// </summary>
         private bool VpnConnected() {
-            if (NetworkHelper.TestWebNavigation("https://www.google.com", 5000)) {
+            if (NetworkHelper.TestWebNavigation(PROBE_URL, 5000)) {
                 Clear();
                 return true;
             }
@@ -136,7 +139,7 @@ namespace RenmeLin.Maintenance.Lib
         ///  cause the firewall to be reset and the DNS to be restored.
         /// </summary>
         private bool VpnDisconnected() {
-            if (NetworkHelper.TestWebNavigation("https://www.google.com", 5000)) {
+            if (NetworkHelper.TestWebNavigation(PROBE_URL, 5000)) {
                 Clear();
                 return true;
             }

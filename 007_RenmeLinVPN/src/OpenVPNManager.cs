@@ -153,7 +153,7 @@ namespace RenmeLin.VPN
 
         public void Connect(List<VPNServer> _servers, string pin, string pass, bool intellibear, bool scramblebear, string obfsproxyKey)
         {
-            Logger.Log(string.Format("OpenVPNManager: connect pin: {0} pass: {1} ", pin, "***"), Logger.LogType.VERBOSE);
+            Logger.Log(string.Format("OpenVPNManager: connect pin: {0} pass: {1} ", pin, "***"), Logger.LogType.Verbose);
             this.pin = pin;
             password = pass;
             this.Intellibear = intellibear;
@@ -186,7 +186,7 @@ namespace RenmeLin.VPN
                 SelectedServer = servers[selectedServerIndex];
             }
 
-            Logger.Log(string.Format("selected server: {0} port: {1} isUdp: {2}", SelectedServer.Host, SelectedServer.Port, SelectedServer.IsUdp), Logger.LogType.VERBOSE);
+            Logger.Log(string.Format("selected server: {0} port: {1} isUdp: {2}", SelectedServer.Host, SelectedServer.Port, SelectedServer.IsUdp), Logger.LogType.Verbose);
 
             // When UITestMode is set, no process is started and the state jumps straight to
             // Connected.
@@ -263,7 +263,7 @@ namespace RenmeLin.VPN
                 MANAGEMENT_PORT++;
 
                 Logger.Log("Management interface port: " + MANAGEMENT_PORT);
-                Logger.Log("Connecting to: " + SelectedServer.Host + " port: " + SelectedServer.Port, Logger.LogType.VERBOSE);
+                Logger.Log("Connecting to: " + SelectedServer.Host + " port: " + SelectedServer.Port, Logger.LogType.Verbose);
 
                 string serversAndPorts = string.Empty;
                 // ScrambleBear always uses port 3389 over TCP, whatever the server entry says,
@@ -359,7 +359,7 @@ namespace RenmeLin.VPN
             return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Auth\\";
         }
 
-        private static string GetVPNPath()
+        public static string GetVPNPath()
         {
             return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + OpenVPNManager.GetBinPath() + (Utils.IsAdapterV3 ? "openvpn.exe" : "vpn.exe");
         }
@@ -439,7 +439,7 @@ namespace RenmeLin.VPN
                         {
                             s = s + " - IP: " + SelectedServer.Display;
                         }
-                        Logger.Log("Got: \"" + s + "\"", Logger.LogType.VERBOSE);
+                        Logger.Log("Got: \"" + s + "\"", Logger.LogType.Verbose);
                     }
                     processReceivedMessage(input);
                 }
@@ -451,7 +451,7 @@ namespace RenmeLin.VPN
             }
             catch (IOException e)
             {
-                Logger.Log("readerThread died: IOException: " + e.Message, Logger.LogType.VERBOSE);
+                Logger.Log("readerThread died: IOException: " + e.Message, Logger.LogType.Verbose);
                 Logger.LogException(e);
             }
             Logger.Log("Connection closed by server");
@@ -508,7 +508,7 @@ namespace RenmeLin.VPN
 
                     if (s.StartsWith(">STATE:"))
                     {
-                        if (s.Contains("CONNECTING"))
+                        if (s.Contains("CONNECTING") && !s.Contains("RECONNECTING"))
                         {
                             RaiseVPNStatusChanged(new VPNEventArgs(VPNStatus.Connecting));
                             return;
@@ -816,16 +816,16 @@ namespace RenmeLin.VPN
                             if (token.IsCancellationRequested)
                                 return false;
 
-                            Logger.Log(String.Format("waiting {0}...", pName), Logger.LogType.VERBOSE);
+                            Logger.Log(String.Format("waiting {0}...", pName), Logger.LogType.Verbose);
                             await Task.Delay(100);
                         }
-                        Logger.Log(String.Format("no process {0}", pName), Logger.LogType.VERBOSE);
+                        Logger.Log(String.Format("no process {0}", pName), Logger.LogType.Verbose);
                         return true;
                     }, token);
 
                     if (!task.Result)
                     {
-                        Logger.Log("killing openvpn...", Logger.LogType.VERBOSE);
+                        Logger.Log("killing openvpn...", Logger.LogType.Verbose);
                         Utils.FindAndKillProcess(GetProcessName());
                     }
                 }

@@ -1,5 +1,3 @@
-using RenmeLin.Common.CrossPlatform;
-
 namespace RenmeLin.VPN
 {
     /// <summary>
