@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -20,13 +21,13 @@ namespace RenmeLin.Api
 {
     public class RenmeLinClient
     {
-        private const string AWS_CONFIG = "https://s3.amazonaws.com/evdalix/bluebear/config2.json";
+        private static readonly string AWS_CONFIG = Setting("ConfigUrl", "https://s3.amazonaws.com/evdalix/bluebear/config2.json");
 
-        private const string API_BASE = "https://evdalix.example/core/";
+        private static readonly string API_BASE = Setting("ApiBase", "https://evdalix.example/core/");
 
-        private const string API_BASE_STAGING = "https://staging.evdalix.example/core/";
+        private static readonly string API_BASE_STAGING = Setting("ApiBaseStaging", "https://staging.evdalix.example/core/");
 
-        private const string API_BASE_STREAMING_BASE = "https://stream.evdalix.example/";
+        private static readonly string API_BASE_STREAMING_BASE = Setting("StreamingBase", "https://stream.evdalix.example/");
 
         private const string API_STREAMING_BLOCKS = "dashboard/blocks?user={0}&password={1}";
 
@@ -54,9 +55,17 @@ namespace RenmeLin.Api
 
         private const string API_IS_VPN_CONNECTED = "isVPNConnected";
 
-        private const string DOMAIN_BASE = "https://evdalix.example/";
+        private static readonly string DOMAIN_BASE = Setting("DomainBase", "https://evdalix.example/");
 
-        private const string DOMAIN_BASE_STAGING = "https://staging.evdalix.example/";
+        private static readonly string DOMAIN_BASE_STAGING = Setting("DomainBaseStaging", "https://staging.evdalix.example/");
+
+        /// <summary>
+        /// The program's appSettings may point an address elsewhere; the constant is the default.
+        /// </summary>
+        private static string Setting(string key, string defaultValue)
+        {
+            return ConfigurationManager.AppSettings[key] ?? defaultValue;
+        }
 
         public static bool IsStreamEnabled { get; set; }
 
@@ -221,7 +230,7 @@ namespace RenmeLin.Api
                         {
                             RenmeLinClient.API_BASE_BACKUPS = new List<string>();
                         }
-                        foreach (string ip in task.Result.Result.IPs)
+                        foreach (string ip in task.Result.Result.IPs ?? new List<string>())
                         {
                             RenmeLinClient.API_BASE_BACKUPS.Add("https://" + ip + "/core/");
                         }
@@ -399,7 +408,7 @@ namespace RenmeLin.Api
         /// </summary>
         public async Task<TBHttpResult<bool>> DownloadEvdaLix()
         {
-            Logger.Log("Download EvdaLix", Logger.LogType.Api);
+            Logger.Log("Download EvdaLix", Logger.LogType.API);
             WebRequestHandler handler = new WebRequestHandler();
             handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             HttpClient httpClient = new HttpClient(handler);
@@ -409,7 +418,7 @@ namespace RenmeLin.Api
             try
             {
                 HttpResponseMessage response = await httpClient.GetAsync(RenmeLinClient.GetApiBase() + API_STATUS);
-                Logger.Log("Download EvdaLix StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("Download EvdaLix StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 string responseBody = await response.Content.ReadAsStringAsync();
                 // The comparison with "ok" alone decides the outcome; the null and empty checks
                 // add nothing after the body has been read.
@@ -442,7 +451,7 @@ namespace RenmeLin.Api
         /// </summary>
         public async Task<TBHttpResult<bool?>> IsVPNConnected()
         {
-            Logger.Log("IsVPNConnected", Logger.LogType.Api);
+            Logger.Log("IsVPNConnected", Logger.LogType.API);
             WebRequestHandler handler = new WebRequestHandler();
             handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
             HttpClient httpClient = new HttpClient(handler);
@@ -450,7 +459,7 @@ namespace RenmeLin.Api
             try
             {
                 HttpResponseMessage response = await httpClient.GetAsync(RenmeLinClient.GetApiBase() + API_IS_VPN_CONNECTED);
-                Logger.Log("IsVPNConnected StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("IsVPNConnected StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 string responseBody = await response.Content.ReadAsStringAsync();
                 if (response != null && !string.IsNullOrWhiteSpace(responseBody))
                 {
@@ -488,13 +497,13 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("GetApiConfig", Logger.LogType.Api);
+                Logger.Log("GetApiConfig", Logger.LogType.API);
                 WebRequestHandler handler = new WebRequestHandler();
                 handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                 HttpClient httpClient = new HttpClient(handler);
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", CultureInfo.DefaultThreadCurrentUICulture.TwoLetterISOLanguageName);
                 HttpResponseMessage response = await httpClient.GetAsync(AWS_CONFIG);
-                Logger.Log("GetApiConfig StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("GetApiConfig StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 string responseBody = await response.Content.ReadAsStringAsync();
                 RenmeLin.Models.ApiConfig config = JsonConvert.DeserializeObject<RenmeLin.Models.ApiConfig>(responseBody);
                 return new TBHttpResult<RenmeLin.Models.ApiConfig>
@@ -504,7 +513,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<RenmeLin.Models.ApiConfig>
                 {
                     Error = e
@@ -527,13 +536,13 @@ namespace RenmeLin.Api
                 httpClient.DefaultRequestHeaders.Host = "stream.evdalix.example";
                 Logger.Log("[GetFilter]: GetAsync...", Logger.LogType.Verbose);
                 HttpResponseMessage response = await httpClient.GetAsync(string.Format(RenmeLinClient.GetApiStreamingBase() + API_GET_FILTER, Uri.EscapeDataString(user), Uri.EscapeDataString(password)));
-                Logger.Log("GetAsync StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("GetAsync StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 Logger.Log("[GetFilter]: ReadAsStringAsync...", Logger.LogType.Verbose);
                 string responseBody = await response.Content.ReadAsStringAsync();
                 Logger.Log("[GetFilter]: Deserialize...", Logger.LogType.Verbose);
                 FilterSwitch filters = JsonConvert.DeserializeObject<FilterSwitch>(responseBody);
                 sw.Stop();
-                Logger.Log("filter call took: " + sw.ElapsedMilliseconds, Logger.LogType.Api);
+                Logger.Log("filter call took: " + sw.ElapsedMilliseconds, Logger.LogType.API);
                 return new TBHttpResult<FilterSwitch>
                 {
                     Result = filters
@@ -541,7 +550,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<FilterSwitch>
                 {
                     Error = e
@@ -567,7 +576,7 @@ namespace RenmeLin.Api
                 Uri baseUri = new Uri(RenmeLinClient.GetDomainBase());
                 Logger.Log("[GetAppMessage]: GetAsync...", Logger.LogType.Verbose);
                 HttpResponseMessage response = await httpClient.GetAsync(string.Format(baseUri.ToString() + API_GET_APPMESSAGE, Uri.EscapeDataString(user), Uri.EscapeDataString(password)));
-                Logger.Log("GetAsync StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("GetAsync StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     Logger.Log("[GetAppMessage]: ReadAsStringAsync...", Logger.LogType.Verbose);
@@ -582,7 +591,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<AppMessage>
                 {
                     Error = e
@@ -659,7 +668,7 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("SendLog", Logger.LogType.Api);
+                Logger.Log("SendLog", Logger.LogType.API);
                 string v = "p" + Assembly.GetEntryAssembly().GetName().Version.ToString() + " / " + Utils.GetOSFriendlyName();
                 WebRequestHandler handler = new WebRequestHandler();
                 handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
@@ -684,7 +693,7 @@ namespace RenmeLin.Api
                                 content.Add(new StreamContent(new MemoryStream(streamBytes, 0, streamBytes.Length)), "data", attachment.Name);
                                 using (HttpResponseMessage response = await httpClient.PostAsync(RenmeLinClient.GetApiBase() + API_UPLOAD_LOGS, content))
                                 {
-                                    Logger.Log("SendLog StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                                    Logger.Log("SendLog StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                                     await response.Content.ReadAsStringAsync();
                                 }
                             }
@@ -698,7 +707,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<bool>
                 {
                     Result = false
@@ -710,7 +719,7 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("SetFilter", Logger.LogType.Api);
+                Logger.Log("SetFilter", Logger.LogType.API);
                 WebRequestHandler handler = new WebRequestHandler();
                 handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                 HttpClient httpClient = new HttpClient(handler);
@@ -718,7 +727,7 @@ namespace RenmeLin.Api
                 httpClient.DefaultRequestHeaders.Host = "stream.evdalix.example";
                 // The filter flag is sent as the lowercase strings "true" and "false".
                 HttpResponseMessage response = await httpClient.GetAsync(string.Format(RenmeLinClient.GetApiStreamingBase() + API_SET_FILTER, isEnabled ? "true" : "false", Uri.EscapeDataString(user), Uri.EscapeDataString(password)));
-                Logger.Log("SetFilter StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("SetFilter StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 string responseBody = await response.Content.ReadAsStringAsync();
                 FilterSwitch f = JsonConvert.DeserializeObject<FilterSwitch>(responseBody);
                 return new TBHttpResult<FilterSwitch>
@@ -728,7 +737,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<FilterSwitch>
                 {
                     Error = e
@@ -740,14 +749,14 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("SetSingleFilter", Logger.LogType.Api);
+                Logger.Log("SetSingleFilter", Logger.LogType.API);
                 WebRequestHandler handler = new WebRequestHandler();
                 handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                 HttpClient httpClient = new HttpClient(handler);
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", CultureInfo.DefaultThreadCurrentUICulture.TwoLetterISOLanguageName);
                 httpClient.DefaultRequestHeaders.Host = "stream.evdalix.example";
                 HttpResponseMessage response = await httpClient.GetAsync(string.Format(RenmeLinClient.GetApiStreamingBase() + API_SET_SINGLE_FILTER, isEnabled ? "true" : "false", filter, Uri.EscapeDataString(user), Uri.EscapeDataString(password)));
-                Logger.Log("SetSingleFilter StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("SetSingleFilter StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 string responseBody = await response.Content.ReadAsStringAsync();
                 FilterSwitch f = JsonConvert.DeserializeObject<FilterSwitch>(responseBody);
                 return new TBHttpResult<FilterSwitch>
@@ -757,7 +766,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<FilterSwitch>
                 {
                     Error = e
@@ -773,7 +782,7 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("ResendVerificationEmail", Logger.LogType.Api);
+                Logger.Log("ResendVerificationEmail", Logger.LogType.API);
                 WebRequestHandler handler = new WebRequestHandler();
                 handler.CachePolicy = new HttpRequestCachePolicy(HttpRequestCacheLevel.NoCacheNoStore);
                 HttpClient httpClient = new HttpClient(handler);
@@ -783,7 +792,7 @@ namespace RenmeLin.Api
                 postData.Add(new KeyValuePair<string, string>("password", password));
                 HttpContent content = new FormUrlEncodedContent(postData);
                 HttpResponseMessage response = await httpClient.PostAsync(RenmeLinClient.GetApiBase() + API_SEND_VERIFICATION_EMAIL, content);
-                Logger.Log("ResendVerificationEmail StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("ResendVerificationEmail StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 await response.Content.ReadAsStringAsync();
                 return new TBHttpResult<bool>
                 {
@@ -792,7 +801,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<bool>
                 {
                     Error = e
@@ -809,7 +818,7 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("API call getDeepLink Token", Logger.LogType.Api);
+                Logger.Log("API call getDeepLink Token", Logger.LogType.API);
                 List<KeyValuePair<string, string>> postData = new List<KeyValuePair<string, string>>();
                 postData.Add(new KeyValuePair<string, string>("username", user));
                 postData.Add(new KeyValuePair<string, string>("password", password));
@@ -820,7 +829,7 @@ namespace RenmeLin.Api
                 httpclient.DefaultRequestHeaders.Add("Accept-Language", CultureInfo.DefaultThreadCurrentUICulture.TwoLetterISOLanguageName);
                 httpclient.Timeout = TimeSpan.FromSeconds(30.0);
                 HttpResponseMessage response = await httpclient.PostAsync(RenmeLinClient.GetApiBase() + API_GET_TOKEN, content);
-                Logger.Log("GetDeepLinkToken StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("GetDeepLinkToken StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 if (response.IsSuccessStatusCode)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();
@@ -846,7 +855,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<string>
                 {
                     Error = e,
@@ -863,7 +872,7 @@ namespace RenmeLin.Api
         {
             try
             {
-                Logger.Log("API call twitter", Logger.LogType.Api);
+                Logger.Log("API call twitter", Logger.LogType.API);
                 List<KeyValuePair<string, string>> postData = new List<KeyValuePair<string, string>>();
                 postData.Add(new KeyValuePair<string, string>("user", user));
                 postData.Add(new KeyValuePair<string, string>("password", password));
@@ -875,7 +884,7 @@ namespace RenmeLin.Api
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", CultureInfo.DefaultThreadCurrentUICulture.TwoLetterISOLanguageName);
                 httpClient.Timeout = TimeSpan.FromSeconds(30.0);
                 HttpResponseMessage response = await httpClient.PostAsync(RenmeLinClient.GetApiBase() + API_POST_UPDATE_TWITTER, content);
-                Logger.Log("UpdateTwitter StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("UpdateTwitter StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 if (response.IsSuccessStatusCode)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();
@@ -899,7 +908,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<bool>
                 {
                     Result = false
@@ -919,7 +928,7 @@ namespace RenmeLin.Api
                 {
                     await RenmeLinClient.LoadConfig();
                 }
-                Logger.Log("API call signup", Logger.LogType.Api);
+                Logger.Log("API call signup", Logger.LogType.API);
                 List<KeyValuePair<string, string>> postData = new List<KeyValuePair<string, string>>();
                 postData.Add(new KeyValuePair<string, string>("email", user.Email));
                 postData.Add(new KeyValuePair<string, string>("firstName", user.FirstName));
@@ -939,7 +948,7 @@ namespace RenmeLin.Api
                 // A non-success status returns a null Result and no Error, so callers must check
                 // both fields.
                 HttpResponseMessage response = await httpClient.PostAsync(RenmeLinClient.GetApiBase() + API_POST_CREATE_ACCOUNT, content);
-                Logger.Log("Signup StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
+                Logger.Log("Signup StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
                 if (response.IsSuccessStatusCode)
                 {
                     string responseBody = await response.Content.ReadAsStringAsync();
@@ -957,7 +966,7 @@ namespace RenmeLin.Api
             }
             catch (Exception e)
             {
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<SigninResponse>
                 {
                     Error = e
@@ -975,8 +984,8 @@ namespace RenmeLin.Api
                 {
                     await RenmeLinClient.LoadConfig();
                 }
-                Logger.Log("API call register", Logger.LogType.Api);
-                Logger.Log("API call DeviceID: " + RenmeLinClient.deviceId, Logger.LogType.Api);
+                Logger.Log("API call register", Logger.LogType.API);
+                Logger.Log("API call DeviceID: " + RenmeLinClient.deviceId, Logger.LogType.API);
                 List<KeyValuePair<string, string>> postData = new List<KeyValuePair<string, string>>();
                 postData.Add(new KeyValuePair<string, string>("user", username));
                 postData.Add(new KeyValuePair<string, string>("password", password));
@@ -992,19 +1001,19 @@ namespace RenmeLin.Api
                 httpClient.DefaultRequestHeaders.Add("openvpn-version", "jan_2015");
                 httpClient.DefaultRequestHeaders.Add("Accept-Language", CultureInfo.DefaultThreadCurrentUICulture.TwoLetterISOLanguageName);
                 httpClient.Timeout = TimeSpan.FromSeconds(30.0);
-                Logger.Log("post content started", Logger.LogType.Api);
+                Logger.Log("post content started", Logger.LogType.API);
                 Logger.Log("api register call started on: " + RenmeLinClient.GetApiBase() + API_POST_REG, Logger.LogType.Verbose);
                 HttpResponseMessage response = await httpClient.PostAsync(RenmeLinClient.GetApiBase() + API_POST_REG, content);
-                Logger.Log("Register StatusCode: " + response.StatusCode.ToString(), Logger.LogType.Api);
-                Logger.Log("post content done", Logger.LogType.Api);
+                Logger.Log("Register StatusCode: " + response.StatusCode.ToString(), Logger.LogType.API);
+                Logger.Log("post content done", Logger.LogType.API);
                 if (response.IsSuccessStatusCode)
                 {
-                    Logger.Log("read content started", Logger.LogType.Api);
+                    Logger.Log("read content started", Logger.LogType.API);
                     string responseBody = await response.Content.ReadAsStringAsync();
-                    Logger.Log("read content done", Logger.LogType.Api);
-                    Logger.Log("deserializing", Logger.LogType.Api);
+                    Logger.Log("read content done", Logger.LogType.API);
+                    Logger.Log("deserializing", Logger.LogType.API);
                     Registration result = JsonConvert.DeserializeObject<Registration>(responseBody);
-                    Logger.Log("deserialized object", Logger.LogType.Api);
+                    Logger.Log("deserialized object", Logger.LogType.API);
                     // A "FAILURE" registration is returned as it is, without the country list or
                     // the data allowance being filled in.
                     if (result.Status != "FAILURE")
@@ -1037,7 +1046,7 @@ namespace RenmeLin.Api
                                 }
                             }
                         }
-                        Logger.Log("country map", Logger.LogType.Api);
+                        Logger.Log("country map", Logger.LogType.API);
                         long dataAllowed = -1L;
                         // A negative allowance is stored as "0" with no local data remaining; for
                         // example "-5" becomes "0" and 0. Otherwise LocalDataRemaining takes the
@@ -1071,8 +1080,8 @@ namespace RenmeLin.Api
             catch (Exception e)
             {
                 Logger.Log("register exception", Logger.LogType.Verbose);
-                Logger.Log(e.Message, Logger.LogType.Api);
-                Logger.LogException(e, Logger.LogType.Api);
+                Logger.Log(e.Message, Logger.LogType.API);
+                Logger.LogException(e, Logger.LogType.API);
                 return new TBHttpResult<Registration>
                 {
                     Error = e
