@@ -15,7 +15,6 @@ using GalaSoft.MvvmLight.Messaging;
 using HockeyApp;
 
 using RenmeLin.Client.Lib;
-using RenmeLin.Client.Util;
 using RenmeLin.Client.ViewModel;
 using RenmeLin.Common;
 using RenmeLin.Api;

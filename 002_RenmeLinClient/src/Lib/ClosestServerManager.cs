@@ -10,6 +10,16 @@ using RenmeLin.Models;
 
 namespace RenmeLin.Client.Lib {
 
+  /// <summary>
+  /// IDLE comes first so that a manager that has not ordered anything yet is not busy.
+  /// </summary>
+  public enum ClosestServerStatus {
+    IDLE,
+    ISBUSY,
+    SUCCESS,
+    ERROR
+  }
+
   public class ClosestServerEventArgs : EventArgs {
 
     public ClosestServerStatus Status { get; private set; }
@@ -60,7 +70,7 @@ namespace RenmeLin.Client.Lib {
 
     public void OrderByPing(Dictionary<string, List<VPNServer>> vpnBlocks) {
       RaiseClosestServerStatusChanged(new ClosestServerEventArgs(ClosestServerStatus.ISBUSY));
-      Logger.Log("Started pinging servers", Logger.LogType.INFO);
+      Logger.Log("Started pinging servers", Logger.LogType.Info);
 
       List<VPNServer> results = new List<VPNServer>();
 
@@ -79,9 +89,9 @@ namespace RenmeLin.Client.Lib {
         // ping failed, results can still be empty here and ERROR is raised.
         Task.WaitAny(tasks.ToArray());
       } catch(AggregateException) {
-        Logger.Log("Ping failed for server", Logger.LogType.ERROR);
+        Logger.Log("Ping failed for server", Logger.LogType.Error);
       }
-      Logger.Log("Done pinging servers", Logger.LogType.INFO);
+      Logger.Log("Done pinging servers", Logger.LogType.Info);
 
       if(results != null && results.Count > 0) {
         // The first successful reply is taken as the fastest, and its block is found by matching

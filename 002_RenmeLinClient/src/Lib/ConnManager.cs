@@ -12,7 +12,6 @@ using System.IO;
 using System.Threading;
 using RenmeLin.Models;
 using RenmeLin.Client.ViewModel;
-using RenmeLin.Common.Messages;
 using RenmeLin.Common;
 using RenmeLin.Maintenance;
 using System.Threading.Tasks;
@@ -20,6 +19,17 @@ using RenmeLin.Api;
 
 namespace RenmeLin.Client.Lib
 {
+    public delegate void VPNDisconnectedEventHandler();
+
+    /// <summary>
+    /// Whether the Wi-Fi monitor is still waiting for the web to answer after joining a network.
+    /// </summary>
+    public enum ConnectionState
+    {
+        Waiting,
+        Connected
+    }
+
     /// <summary>
     /// Polls the tunnel on a timer and raises VPNDisconnected when both the local OpenVPN state and
     /// the server report no connection.
@@ -119,7 +129,7 @@ namespace RenmeLin.Client.Lib
                 //load the VPN state
                 var state = MaintenanceHelper.GetOpenVPNState();
                 //stop the timer if connected
-                if (state != null && state.CurrentStatus != VPNStatus.Disconnected)
+                if (state != null && state.CurrentStatus != VPNStatus.None)
                 {
                     // Once the local tunnel is up, polling ends. The server is still asked below,
                     // but with the timer stopped the event stays silent.
@@ -133,7 +143,7 @@ namespace RenmeLin.Client.Lib
                 if (result.Error == null && result.Result.HasValue)
                 {
                     //re-log if not connected
-                    if (!result.Result.Value && state.CurrentStatus == VPNStatus.Disconnected)
+                    if (!result.Result.Value && state.CurrentStatus == VPNStatus.None)
                     {
                         Logger.Log("FORCE VPN RESTART", Logger.LogType.Verbose);
                         VPNHelper.OnVPNDisconnected();

@@ -567,7 +567,7 @@ namespace RenmeLin.Client.Lib
 
         /// <summary>
         /// Domain file paths come from the preferences view model, so application resources must be
-        /// loaded. Modes other than Normal and Extra get an empty path.
+        /// loaded. Modes other than Inclusion and Exclusion get an empty path.
         /// </summary>
         static string GetDNSDomainFile(DnsMode mode)
         {
@@ -575,10 +575,10 @@ namespace RenmeLin.Client.Lib
 
             switch (mode)
             {
-                case DnsMode.Normal:
+                case DnsMode.Inclusion:
                     return viewModel.PreferencesViewModel.DomainFileFullPath;
 
-                case DnsMode.Extra:
+                case DnsMode.Exclusion:
                     return viewModel.PreferencesViewModel.DomainExFileFullPath;
             }
 
@@ -591,7 +591,7 @@ namespace RenmeLin.Client.Lib
         /// </summary>
         static void ForceDisconnect()
         {
-            Utils.FindAndKillProcess(OpenVPNManager.getProcessName());
+            Utils.FindAndKillProcess(OpenVPNManager.GetProcessName());
 
             var viewModel = Application.Current.Resources["Locator"] as ViewModelLocator;
             if (viewModel.MainViewModel.IsFlicked)

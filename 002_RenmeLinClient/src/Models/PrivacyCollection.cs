@@ -340,7 +340,7 @@ namespace RenmeLin.Client.Models
 
                     // Entries are matched by exact Text, so each tracker name keeps one row whose
                     // Count grows.
-                    var c = DictAnalytics.FirstOrDefault(a => a.Text == data.Text); //On met à jour
+                    var c = DictAnalytics.FirstOrDefault(b => b.Text == data.Text); //On met à jour
                     if (c != null)
                     {
                         // Raising Count does not change the collection, so no CollectionChanged

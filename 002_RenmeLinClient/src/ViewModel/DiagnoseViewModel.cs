@@ -45,7 +45,7 @@ namespace RenmeLin.Client.ViewModel
         int _scenarioStep;
         int _diagnosticProgress;
         /// <summary>
-        /// Counts Failed events during a connect attempt; see OnVPNStatusChangedEvent.
+        /// Counts AuthFailure events during a connect attempt; see OnVPNStatusChangedEvent.
         /// </summary>
         int _watingTB;
         bool _cancel;
@@ -199,8 +199,8 @@ namespace RenmeLin.Client.ViewModel
             get { return Application.Current.Resources["Locator"] as ViewModelLocator; }
         }
 
-        List<App> lstConflicts;
-        public List<App> LstConflicts
+        List<RenmeLin.Models.App> lstConflicts;
+        public List<RenmeLin.Models.App> LstConflicts
         {
             get { return lstConflicts; }
             set
@@ -217,7 +217,7 @@ namespace RenmeLin.Client.ViewModel
         /// Recomputed from LstConflicts on each read. It is empty, never null, before a conflict
         /// scan.
         /// </summary>
-        public List<App> LstNotUninstalled
+        public List<RenmeLin.Models.App> LstNotUninstalled
         {
             get
             {
@@ -227,7 +227,7 @@ namespace RenmeLin.Client.ViewModel
                 }
                 else
                 {
-                    return new List<App>();
+                    return new List<RenmeLin.Models.App>();
                 }
             }
         }
@@ -375,7 +375,7 @@ namespace RenmeLin.Client.ViewModel
                     }
                     break;
 
-                case VPNStatus.Disconnected:
+                case VPNStatus.None:
                     // Every disconnect advances the scenario after 5 seconds, whatever step is
                     // current; step 0 relies on this after turning the tunnel off.
                     var timer = new System.Timers.Timer();
@@ -388,7 +388,7 @@ namespace RenmeLin.Client.ViewModel
                     timer.Start();
                     break;
 
-                case VPNStatus.Failed:
+                case VPNStatus.AuthFailure:
                     // The first three failures are ignored (counter 0, 1, 2). The fourth turns the
                     // tunnel off if it is on and moves past the step.
                     if (_watingTB < 3)
@@ -460,7 +460,7 @@ namespace RenmeLin.Client.ViewModel
                     GetInfo();
 
                     // A running tunnel is turned off so the local trace and speed test measure the
-                    // plain connection; the Disconnected event then advances. Otherwise the step
+                    // plain connection; the None event then advances. Otherwise the step
                     // advances at once.
                     if (Locator.MainViewModel.IsFlicked)
                     {
@@ -615,7 +615,7 @@ namespace RenmeLin.Client.ViewModel
                         // connect attempt. Step 7, an Error event and unloading the view restore
                         // it.
                         _oldDnsLog = IntelliHelper.GetInstance().DnsLog;
-                        IntelliHelper.GetInstance().DnsLog = DnsLog.VERBOSE;
+                        IntelliHelper.GetInstance().DnsLog = DnsLog.Verbose;
                         Locator.MainViewModel.ToggleConnCommand.Execute(null);
 
                         // While connecting or registering, the VPN status events advance the

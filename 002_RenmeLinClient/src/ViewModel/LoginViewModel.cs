@@ -137,7 +137,7 @@ namespace RenmeLin.Client.ViewModel
 
         public void Login()
         {
-            Logger.Log("Login command executed", Logger.LogType.INFO);
+            Logger.Log("Login command executed", Logger.LogType.Info);
 
             this.IsBusy = true;
 
@@ -145,7 +145,7 @@ namespace RenmeLin.Client.ViewModel
             // resets it.
             BackgroundHelper.DoWork((s, args) =>
             {
-                Logger.Log("Switched to background thread for register call", Logger.LogType.INFO);
+                Logger.Log("Switched to background thread for register call", Logger.LogType.Info);
 
                 RenmeLinClient client = new RenmeLinClient();
 
@@ -154,20 +154,20 @@ namespace RenmeLin.Client.ViewModel
                     OnRegisterComplete(task.Result);
                 });
 
-                Logger.Log("Line after register", Logger.LogType.INFO);
+                Logger.Log("Line after register", Logger.LogType.Info);
             });
         }
 
         private void OnRegisterComplete(TBHttpResult<Registration> response)
         {
-            Logger.Log("Login OnRegisterComplete", Logger.LogType.INFO);
+            Logger.Log("Login OnRegisterComplete", Logger.LogType.Info);
 
             this.IsBusy = false;
 
             // A response with a null Result is reported as a connection timeout.
             if (response.Result != null)
             {
-                Logger.Log("OnRegisterComplete Status: " + response.Result.Status, Logger.LogType.INFO);
+                Logger.Log("OnRegisterComplete Status: " + response.Result.Status, Logger.LogType.Info);
 
                 if (response.Result.Status == "FAILURE")
                 {
@@ -189,7 +189,7 @@ namespace RenmeLin.Client.ViewModel
                     // The failure message goes only to registered recipients of type Login.
                     GalaSoft.MvvmLight.Messaging.Messenger.Default.Send<string, Login>("MESS_LOGIN_FAILED");
 
-                    Logger.Log("ERROR AUTH API", Logger.LogType.ERROR);
+                    Logger.Log("ERROR AUTH API", Logger.LogType.Error);
                 }
                 else
                 {
@@ -220,7 +220,7 @@ namespace RenmeLin.Client.ViewModel
             {
                 ValidationSummary = Ress.Strings.ConnectionTimeout;
 
-                Logger.Log("Timeout API", Logger.LogType.ERROR);
+                Logger.Log("Timeout API", Logger.LogType.Error);
             }
         }
 

@@ -17,7 +17,6 @@ using RenmeLin.Maintenance;
 using RenmeLin.VPN;
 using System.Threading;
 using System.Threading.Tasks;
-using ManagedWifi;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using GalaSoft.MvvmLight.Command;
@@ -706,9 +705,9 @@ namespace RenmeLin.Client.ViewModel
 
                         VPNState state = MaintenanceHelper.GetOpenVPNState();
 
-                        // A tunnel stuck resolving or pausing is torn down before registering
-                        // again. When there is no reason to register, the flip is undone.
-                        if (state != null && (state.CurrentStatus == VPNStatus.Resolving || state.CurrentStatus == VPNStatus.Pausing))
+                        // A tunnel stuck connecting or configuring is torn down before
+                        // registering again. When there is no reason to register, the flip is undone.
+                        if (state != null && (state.CurrentStatus == VPNStatus.Connecting || state.CurrentStatus == VPNStatus.Configuring))
                         {
                             BackgroundHelper.DoWork((s, args) =>
                             {
@@ -724,7 +723,7 @@ namespace RenmeLin.Client.ViewModel
                             else
                                 IsFlicked = !IsFlicked;
                         }
-                        else if (state != null && state.CurrentStatus != VPNStatus.Initialized)
+                        else if (state != null && state.CurrentStatus != VPNStatus.Connected)
                         {
                             if (registeredCountry == null || RegisteredUser == null)
                                 Register();
@@ -946,7 +945,7 @@ namespace RenmeLin.Client.ViewModel
 
             // The vigilant proxy is stopped and Wi-Fi monitoring resumed whenever the tunnel ends
             // up fully up or fully down.
-            if (status == VPNStatus.Initialized || status == VPNStatus.Inactive)
+            if (status == VPNStatus.Connected || status == VPNStatus.None)
             {
                 Task.Factory.StartNew(() => MaintenanceHelper.StopProxy());
                 RestoreNetworkMonitor();
@@ -954,7 +953,7 @@ namespace RenmeLin.Client.ViewModel
 
             switch (status)
             {
-                case VPNStatus.Initialized:
+                case VPNStatus.Connected:
                     Logger.Log("VPNStatus: CONNECTED", Logger.LogType.Debug);
 
                     var state = MaintenanceHelper.GetOpenVPNState();
@@ -964,9 +963,9 @@ namespace RenmeLin.Client.ViewModel
                     ViewModelLocator locator = Application.Current.Resources["Locator"] as ViewModelLocator;
 
                     // The DNS proxy is pointed at the server actually chosen by OpenVPN, and only
-                    // when the DNS mode is not NONE.
+                    // when the DNS mode is not Off.
                     if (IntelliHelper.GetInstance().IntellibearSupported
-                        && (IntelliHelper.GetInstance().GetMode() != DnsMode.NONE)
+                        && (IntelliHelper.GetInstance().GetMode() != DnsMode.Off)
                         && state != null)
                     {
                         Task.Factory.StartNew(() => MaintenanceHelper.StartDnsProxy(
@@ -1031,7 +1030,7 @@ namespace RenmeLin.Client.ViewModel
 
                     break;
 
-                case VPNStatus.Inactive:
+                case VPNStatus.None:
 
                     // A disconnect caused by a country change keeps the switch and busy state, so
                     // the UI shows ChangingCountry instead of Off.
@@ -1053,34 +1052,34 @@ namespace RenmeLin.Client.ViewModel
                     }
                     break;
 
-                // The DNS proxy from the previous session is stopped once resolution finishes.
-                case VPNStatus.Resolved:
+                // The DNS proxy is stopped as soon as the tunnel starts going down.
+                case VPNStatus.Disconnecting:
                     Task.Factory.StartNew(() => MaintenanceHelper.StopDnsProxy());
                     break;
 
-                // Verifying re-runs registration, so a fresh token and server list are fetched
-                // while the status shows Connecting.
-                case VPNStatus.Verifying:
+                // An auth failure re-runs registration, so a fresh token and server list are
+                // fetched while the status shows Connecting.
+                case VPNStatus.AuthFailure:
                     IsBusy = true;
                     IsFlicked = true;
                     Status = ClientStatus.Connecting;
                     Register();
                     break;
 
-                case VPNStatus.Resolving:
+                case VPNStatus.Connecting:
 
                     IsBusy = true;
                     Status = ClientStatus.Connecting;
 
                     IsFlicked = true;
 
-                    // The vigilant proxy covers traffic while the tunnel is not yet up (resolving,
-                    // pausing, reconnecting).
+                    // The vigilant proxy covers traffic while the tunnel is not yet up (connecting,
+                    // configuring, reconnecting).
                     if (IsVigilant)
                         BackgroundHelper.DoWork((s, args) => MaintenanceHelper.StartProxy());
                     break;
 
-                case VPNStatus.Pausing:
+                case VPNStatus.Configuring:
 
                     IsBusy = true;
                     Status = ClientStatus.Connecting;
@@ -1097,7 +1096,7 @@ namespace RenmeLin.Client.ViewModel
                         BackgroundHelper.DoWork((s, args) => MaintenanceHelper.StartProxy());
                     break;
 
-                case VPNStatus.Toggling:
+                case VPNStatus.Error:
 
                     IsBusy = false;
                     Status = ClientStatus.Disconnected;
@@ -1170,7 +1169,7 @@ namespace RenmeLin.Client.ViewModel
             if (SelectedCountry != null)
             {
                 Logger.Log("country changing", Logger.LogType.Debug);
-                // Flags the change so the next Inactive and register-complete events keep the UI
+                // Flags the change so the next None and register-complete events keep the UI
                 // in the changing state.
                 isCountryChange = true;
 
@@ -1499,7 +1498,7 @@ namespace RenmeLin.Client.ViewModel
                 IsBusy = true;
                 Status = ClientStatus.Connecting;
 
-                // Outside production the stopwatch measures up to the Initialized event, which
+                // Outside production the stopwatch measures up to the Connected event, which
                 // logs the elapsed seconds.
                 if (!Utils.IsProd)
                 {
@@ -1511,7 +1510,7 @@ namespace RenmeLin.Client.ViewModel
                 // OpenVPNConnect gets the list as it stands.
                 ChangeNetworkConfiguration();
 
-                var intellibear = IntelliHelper.GetInstance().IntellibearSupported && IntelliHelper.GetInstance().GetMode() != DnsMode.NONE;
+                var intellibear = IntelliHelper.GetInstance().IntellibearSupported && IntelliHelper.GetInstance().GetMode() != DnsMode.Off;
 
                 Logger.Log("Connecting with token", Logger.LogType.Debug);
                 Task.Factory.StartNew(() => MaintenanceHelper.OpenVPNConnect(RegisteredUser.VPNServers, RegisteredUser.VPNToken, RegisteredUser.VPNToken, intellibear));

@@ -205,7 +205,7 @@ namespace RenmeLin.Client.ViewModel
             {
                 switch (param)
                 {
-                    case MainViewModel.MESS_IS_REGISTERED:
+                    case MessengerSettings.MESS_IS_REGISTERED:
                         RaisePropertyChanged(() => CanUseIntellibear);
                         break;
                     default:
@@ -278,7 +278,7 @@ namespace RenmeLin.Client.ViewModel
         public void Reset()
         {
             SavePreferences();
-            DnsMode = DnsMode.Standard;
+            DnsMode = DnsMode.Normal;
 
             if (File.Exists(DomainFileFullPath))
             {

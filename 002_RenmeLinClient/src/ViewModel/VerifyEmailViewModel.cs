@@ -7,13 +7,11 @@ using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using RenmeLin.Api;
 using RenmeLin.Client.Ress;
-using RenmeLin.Client.Win32;
-using RenmeLin.Client.Model;
+using RenmeLin.Client.Models;
 using RenmeLin.Common;
 using RenmeLin.Models;
 using RenmeLin.VPN;
 using RenmeLin.Client;
-using RenmeLin.Common.Constants;
 
 namespace RenmeLin.Client.ViewModel
 {
@@ -136,7 +134,7 @@ namespace RenmeLin.Client.ViewModel
                 {
                     IsBusy = true;
                     RenmeLinClient client = new RenmeLinClient();
-                    client.Register(Utils.SafeRestore("STORE_USER"), Utils.SafeRestore("STORE_PASS"))
+                    client.Register(Utils.SafeRestore("STORE_USER"), Utils.SafeRestore("STORE_PASS"), 0)
                     .ContinueWith((task) =>
                     {
                         this.OnRegisterComplete(task.Result);

@@ -14,7 +14,7 @@ using RenmeLin.Client.ViewModel;
 using RenmeLin.Client.Ress;
 using RenmeLin.Client.Lib;
 using GalaSoft.MvvmLight.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using RenmeLin.Models;
 using RenmeLin.VPN;
 using System.Diagnostics;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using MahApps.Metro.Controls;
 using RenmeLin.Client.ViewModel;
 using RenmeLin.Common;
 using GalaSoft.MvvmLight.Messaging;

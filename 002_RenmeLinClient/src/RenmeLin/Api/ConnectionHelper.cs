@@ -51,7 +51,7 @@ namespace RenmeLin.Api {
           });
         }
         else {
-          Logger.Log("no internet connection yet", Logger.LogType.INFO);
+          Logger.Log("no internet connection yet", Logger.LogType.Info);
           countFailedAttemps++;
           if (countFailedAttemps == MaxFailedAttemps) {
             DispatcherHelper.CheckBeginInvokeOnUI(() => {

@@ -1,10 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using RenmeLin.Client.VM;
 using RenmeLin.Common;
 using RenmeLin.Models;
-using RenmeLin.Models.Resources;
 
 namespace RenmeLin.Client.Views.UserControls
 {
