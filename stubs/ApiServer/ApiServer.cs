@@ -63,6 +63,11 @@ namespace RenmeLin.Stubs
 
         public long DataAllowance = 500L * 1024 * 1024;
 
+        /// <summary>
+        /// The version update.json announces; a newer one than the client's makes it download setup.exe.
+        /// </summary>
+        public string UpdateVersion = "2.0.11";
+
         public int Port { get; private set; }
 
         public string Base { get { return "http://127.0.0.1:" + Port + "/"; } }
@@ -221,6 +226,10 @@ namespace RenmeLin.Stubs
                     return JsonConvert.SerializeObject(new ApiConfig { IPs = Ips });
                 case "GET /core/status":
                     return "ok";
+                case "GET /update.json":
+                    return JsonConvert.SerializeObject(new UpdateInfo(UpdateVersion, Base + "setup.exe"));
+                case "GET /setup.exe":
+                    return "EvdaLix installer stand-in " + UpdateVersion;
                 case "GET /core/isVPNConnected":
                     return JsonConvert.SerializeObject(new { connected = Exits.Contains(remote) });
                 case "POST /core/createAccount":
