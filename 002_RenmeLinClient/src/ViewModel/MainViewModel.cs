@@ -1125,7 +1125,9 @@ namespace RenmeLin.Client.ViewModel
                         i++;
                         Thread.Sleep(200);
                     }
-                    Register();
+                    // Registers once the website answers; after three failed probes the status
+                    // shows that there is no internet connection.
+                    new ConnectionHelper(Register, OnConnectionError);
                     RestoreNetworkMonitor();
                 });
             }
