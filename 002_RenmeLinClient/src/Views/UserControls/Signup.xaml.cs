@@ -142,7 +142,7 @@ namespace RenmeLin.Client.Views.UserControls
 
         private void OnLostFocusEmail(object sender, EventArgs e)
         {
-            
+            verifyEmailRule.Value = (sender as TextBox).Text;
             BindingExpression bindingEmail = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
 
             // Runs only while the original LostFocus binding is in place. The replacement uses
@@ -192,6 +192,7 @@ namespace RenmeLin.Client.Views.UserControls
         /// </summary>
         private void txtEmail_TextChanged(object sender, TextChangedEventArgs e)
         {
+            verifyEmailRule.Value = txtEmail.Text;
             BindingExpression bindingVerifyEmail = txtVerifyEmail.GetBindingExpression(TextBox.TextProperty);
             bindingVerifyEmail.UpdateSource();
         }
