@@ -157,9 +157,10 @@ namespace RenmeLin.Client
                         VPNState state = MaintenanceHelper.GetOpenVPNState();
                         // Reconnect after wake only if the tunnel was Connected at suspend.
                         if (state.CurrentStatus == VPNStatus.Connected) this._reconnect = true;
-                        // ToggleConnCommand flips the connection, so it is skipped while the
-                        // tunnel is already Disconnecting; otherwise toggling would reverse that.
-                        if (state.CurrentStatus != VPNStatus.Disconnecting)
+                        // ToggleConnCommand flips the connection, so it runs only while the switch
+                        // is on and the tunnel is not already Disconnecting; otherwise toggling
+                        // would reverse that, or start a connection at suspend.
+                        if (state.CurrentStatus != VPNStatus.Disconnecting && Locator.MainViewModel.IsFlicked)
                         {
                             Logger.Log("PowerModeChanged Disconnect", Logger.LogType.Info);
                             Locator.MainViewModel.ToggleConnCommand.Execute(null);

@@ -310,7 +310,7 @@ namespace RenmeLin.Client.Lib
                     ViewModelLocator locator = Application.Current.Resources["Locator"] as ViewModelLocator;
                     //check for vpn start
                     var state = MaintenanceHelper.GetOpenVPNState();
-                    if (state != null && state.CurrentStatus == VPNStatus.Connected)
+                    if (state != null && state.CurrentStatus != VPNStatus.Connected)
                     {
                         Logger.Log("Start AutoConnect...", Logger.LogType.Verbose);
                         if (locator.MainViewModel.WifiAutoConnect)

@@ -358,9 +358,10 @@ namespace RenmeLin.Client.ViewModel
             {
 
                 case VPNStatus.Connected:
-                    if (_scenarioStep == 0)
+                    if (_scenarioStep == 6)
                     {
-                        // Only step 0 reacts to a connect, moving on after 2 seconds. The timer
+                        // Only step 6, which turns the tunnel on, reacts to a connect, moving on
+                        // after 2 seconds. The timer
                         // repeats by default, so it is stopped at its first tick to advance
                         // exactly once.
                         var localTimer = new System.Timers.Timer();
@@ -1103,7 +1104,7 @@ namespace RenmeLin.Client.ViewModel
                         var package = new FileInfo(packageTmp);
                         // The continuation runs on a thread-pool thread once the upload task ends;
                         // it removes the temp zip and disposes the log files.
-                        new RenmeLinClient().SendLog(Utils.SafeRestore("STORE_USER"), UserMessage, package)
+                        new RenmeLinClient().SendLog(Utils.SafeRestore("STORE_USER"), UserMessage == null ? "" : UserMessage, package)
                         .ContinueWith(task =>
                         {
                             try

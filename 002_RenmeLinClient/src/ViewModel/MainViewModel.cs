@@ -766,9 +766,9 @@ namespace RenmeLin.Client.ViewModel
                 if (!IsStartupChecked)
                 {
                     IsStartupChecked = true;
-                    // The scheduled task starts the executable with -autoconnect.
+                    // The scheduled task starts the executable, its path quoted, with -autoconnect.
                     BackgroundHelper.DoWork((sender, args) =>
-                        Utils.CreateTask(Assembly.GetExecutingAssembly().Location + " -autoconnect")
+                        Utils.CreateTask("\"" + Assembly.GetExecutingAssembly().Location + "\" -autoconnect")
                         );
                 }
                 else
@@ -1296,6 +1296,7 @@ namespace RenmeLin.Client.ViewModel
             }
 
             if (RegisteredUser.FastestVPNServers != null
+                && SelectedCountry != null
                 && SelectedCountry.Index == -1)
             {
                 ClosestServerManager.GetInstance().CurrentStatus = ClosestServerStatus.ISBUSY;
@@ -1319,6 +1320,7 @@ namespace RenmeLin.Client.ViewModel
         void OnConnectionError()
         {
             Status = ClientStatus.NoInternetConnection;
+            IsBusy = false;
         }
         void OnRegisterComplete(TBHttpResult<Registration> response)
         {

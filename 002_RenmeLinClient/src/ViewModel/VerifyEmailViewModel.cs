@@ -180,7 +180,6 @@ namespace RenmeLin.Client.ViewModel
             if (response.Result != null)
             {
                 Logger.Log("OnRegisterComplete Status: " + response.Result.Status);
-                this.Registration = response.Result;
                 // Any status other than "FAILURE" counts as confirmed and lets the user proceed.
                 // Only a failure whose message mentions an unconfirmed e-mail sets IsError. Other
                 // failures change no flag.
@@ -193,6 +192,7 @@ namespace RenmeLin.Client.ViewModel
                 }
                 else
                 {
+                    this.Registration = response.Result;
                     IsError = false;
                     CanProceed = true;
                 }
