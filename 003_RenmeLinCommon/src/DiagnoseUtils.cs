@@ -57,6 +57,7 @@ namespace RenmeLin.Common
                 path = app.UninstallLink.Substring(0, app.UninstallLink.LastIndexOf("\\")); // path
                 cmd = app.UninstallLink.Replace(path, "").Replace("\\", ""); // command 
                 arguments = cmd.Substring(cmd.IndexOf(".exe") + 4); // arguments
+                cmd = cmd.Substring(0, cmd.IndexOf(".exe") + 4); // command without its arguments
                 path += "\\";
             }
             else

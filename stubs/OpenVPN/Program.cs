@@ -2,8 +2,9 @@
 // talks only on 127.0.0.1. It reads the arguments OpenVPNManager passes, listens on the --management
 // port, then prints its first stdout line; the rest of its log goes to the --log file. After "hold
 // release" it asks for the 'Auth' username/password, reports the states of a connection to the first
-// --remote and, once CONNECTED, sends >BYTECOUNT every N seconds ("bytecount N"), counting 4096 bytes
-// read and 1024 written per second connected. Acceptance rule: an empty username or password is
+// --remote, a quarter of a second apart as a tunnel being negotiated does, and, once CONNECTED,
+// sends >BYTECOUNT every N seconds ("bytecount N"), counting 4096 bytes read and 1024 written per
+// second connected. Acceptance rule: an empty username or password is
 // refused (">PASSWORD:Verification Failed: 'Auth'", then EXITING,auth-failure, and it exits); any
 // other is accepted. "signal SIGHUP"/"SIGUSR1" restarts on the next --remote; "signal SIGTERM"/"SIGINT",
 // or the manager closing the connection, ends it.
@@ -183,6 +184,9 @@ namespace OpenVPN
         // time,state,detail,local IP,remote IP,remote port,local address,local port,local IPv6
         static void SetState(string name, string detail, string remoteHost = "", string remotePort = "")
         {
+            // A tunnel being negotiated goes from state to state over a moment; an exit is
+            // reported at once, before the process ends.
+            if (name != "EXITING") Thread.Sleep(250);
             state = string.Format("{0},{1},{2},,{3},{4},,,", Now(), name, detail, remoteHost, remotePort);
             Log("MANAGEMENT: >STATE:" + state);
             if (stateOn) Send(">STATE:" + state);

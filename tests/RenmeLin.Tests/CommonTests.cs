@@ -96,6 +96,26 @@ namespace RenmeLin.Tests
         }
 
         [Fact]
+        public void UninstallApp_StartsTheUninstallerWithItsArguments()
+        {
+            // An uninstaller that records the arguments it was started with.
+            string dir = Path.Combine(Path.GetTempPath(), "uninstall" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string uninstaller = Path.Combine(dir, "uninstall.exe");
+            File.WriteAllText(uninstaller, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + uninstaller + "\"").WaitForExit();
+            try
+            {
+                Assert.True(DiagnoseUtils.UninstallApp(new App("Other VPN", "\"" + dir + "\\uninstall.exe\" /S")));
+                Assert.Equal("/S", File.ReadAllText(Path.Combine(dir, "args.txt")).Trim());
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void ValidationQueue_GivesFirstOutstandingErrorThenNull()
         {
             var queue = new ValidationQueue();

@@ -59,7 +59,8 @@ namespace RenmeLin.Tests
                 service.OpenVPNConnect(OpenVPNManagerTests.Servers(), "token", "token", false);
 
                 Assert.True(OpenVPNManagerTests.WaitFor(() => callback.Saw(VPNStatus.Connected)));
-                Assert.True(callback.Saw(VPNStatus.Connecting));
+                // The statuses reach the client in the order the tunnel went through them.
+                lock (callback.Statuses) Assert.InRange(callback.Statuses.LastIndexOf(VPNStatus.Connecting), 0, callback.Statuses.IndexOf(VPNStatus.Connected) - 1);
                 Assert.True(OpenVPNManagerTests.WaitFor(() => callback.DefaultServer != null && callback.ByteCount != null));
                 Assert.Equal("1194", callback.DefaultServer.Port);
                 Assert.StartsWith(">BYTECOUNT:", callback.ByteCount);
