@@ -4,8 +4,8 @@
 // release" it asks for the 'Auth' username/password, reports the states of a connection to the first
 // --remote, a quarter of a second apart as a tunnel being negotiated does, and, once CONNECTED,
 // sends >BYTECOUNT every N seconds ("bytecount N"), counting 4096 bytes read and 1024 written per
-// second connected. Acceptance rule: an empty username or password is
-// refused (">PASSWORD:Verification Failed: 'Auth'", then EXITING,auth-failure, and it exits); any
+// second connected. Acceptance rule: an empty username or password is refused
+// (">PASSWORD:Verification Failed: 'Auth'", then EXITING,auth-failure at once, and it exits); any
 // other is accepted. "signal SIGHUP"/"SIGUSR1" restarts on the next --remote; "signal SIGTERM"/"SIGINT",
 // or the manager closing the connection, ends it.
 using System;
@@ -141,7 +141,7 @@ namespace OpenVPN
 
         static void Start()
         {
-            SetState("CONNECTING", "");
+            Negotiate("CONNECTING", "");
             if (askPassword && password == null)
             {
                 waitingPassword = true;
@@ -157,8 +157,8 @@ namespace OpenVPN
             string p = (remote[2] ?? proto).ToUpper().StartsWith("TCP") ? "TCP" : "UDP";
             Log(p == "TCP" ? "TCP connection established with [AF_INET]" + remote[0] + ":" + remote[1]
                 : "UDP link remote: [AF_INET]" + remote[0] + ":" + remote[1]);
-            SetState("WAIT", "");
-            SetState("AUTH", "");
+            Negotiate("WAIT", "");
+            Negotiate("AUTH", "");
             if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             {
                 Log("AUTH: Received control message: AUTH_FAILED");
@@ -166,9 +166,9 @@ namespace OpenVPN
                 SetState("EXITING", "auth-failure");
                 Environment.Exit(1);
             }
-            SetState("GET_CONFIG", "");
-            SetState("ASSIGN_IP", "");
-            SetState("CONNECTED", "SUCCESS", remote[0], remote[1]);
+            Negotiate("GET_CONFIG", "");
+            Negotiate("ASSIGN_IP", "");
+            Negotiate("CONNECTED", "SUCCESS", remote[0], remote[1]);
             Log("Initialization Sequence Completed");
             connectedAt = DateTime.UtcNow;
             connected = true;
@@ -181,12 +181,16 @@ namespace OpenVPN
             Send(">BYTECOUNT:" + seconds * 4096 + "," + seconds * 1024);
         }
 
+        // A tunnel being negotiated goes from state to state over a moment.
+        static void Negotiate(string name, string detail, string remoteHost = "", string remotePort = "")
+        {
+            Thread.Sleep(250);
+            SetState(name, detail, remoteHost, remotePort);
+        }
+
         // time,state,detail,local IP,remote IP,remote port,local address,local port,local IPv6
         static void SetState(string name, string detail, string remoteHost = "", string remotePort = "")
         {
-            // A tunnel being negotiated goes from state to state over a moment; an exit is
-            // reported at once, before the process ends.
-            if (name != "EXITING") Thread.Sleep(250);
             state = string.Format("{0},{1},{2},,{3},{4},,,", Now(), name, detail, remoteHost, remotePort);
             Log("MANAGEMENT: >STATE:" + state);
             if (stateOn) Send(">STATE:" + state);

@@ -361,9 +361,8 @@ namespace RenmeLin.Client.ViewModel
                     if (_scenarioStep == 6)
                     {
                         // Only step 6, which turns the tunnel on, reacts to a connect, moving on
-                        // after 2 seconds. The timer
-                        // repeats by default, so it is stopped at its first tick to advance
-                        // exactly once.
+                        // after 2 seconds. The timer repeats by default, so it is stopped at its
+                        // first tick to advance exactly once.
                         var localTimer = new System.Timers.Timer();
                         localTimer.Interval = 2000;
                         localTimer.Elapsed += (s, args) =>
