@@ -90,7 +90,9 @@ namespace RenmeLin.VPN
                 }
                 if (CurrentStatus == VPNStatus.Connected)
                 {
-                    timerTimeOut.Dispose();
+                    // In UI test mode Connected is raised before Connect creates the timer.
+                    if (timerTimeOut != null)
+                        timerTimeOut.Dispose();
                     RaiseDefaultVPNChanged(new VPNServerEventArgs(SelectedServer));
                 }
                 return;
@@ -170,7 +172,8 @@ namespace RenmeLin.VPN
             }
 
             // Forced TCP always takes the first non-UDP entry and leaves selectedServerIndex
-            // unchanged. SelectedServer is null if the list has no TCP server.
+            // unchanged. SelectedServer is null if the list has no TCP server, and Connect then
+            // reports Error.
             if (IsForceTcp)
                 SelectedServer = servers.FirstOrDefault(e => e.IsUdp == false);
             else if (SelectedServer == null || sameServers)
@@ -184,6 +187,13 @@ namespace RenmeLin.VPN
                 // % 3 = 0.
                 selectedServerIndex = (selectedServerIndex + 1) % servers.Count();
                 SelectedServer = servers[selectedServerIndex];
+            }
+
+            if (SelectedServer == null)
+            {
+                Logger.Log("no server to connect to", Logger.LogType.Error);
+                RaiseVPNStatusChanged(new VPNEventArgs(VPNStatus.Error));
+                return;
             }
 
             Logger.Log(string.Format("selected server: {0} port: {1} isUdp: {2}", SelectedServer.Host, SelectedServer.Port, SelectedServer.IsUdp), Logger.LogType.Verbose);
@@ -253,6 +263,8 @@ namespace RenmeLin.VPN
             try
             {
                 Logger.Log("Starting command line");
+                if (openVpnProcess != null)
+                    openVpnProcess.Dispose();
                 openVpnProcess = new Process();
                 openVpnProcess.StartInfo.CreateNoWindow = true;
                 openVpnProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -335,6 +347,9 @@ namespace RenmeLin.VPN
             catch (Exception e)
             {
                 Logger.LogException(e);
+                // startConnection reports the failure instead of connecting to a port nothing
+                // listens on.
+                throw;
             }
         }
 
@@ -751,7 +766,9 @@ namespace RenmeLin.VPN
 
             try
             {
-                AddToSend("signal SIGTERM");
+                // Sent at once: the send thread is aborted below, before it could take it from the
+                // queue.
+                Send("signal SIGTERM");
 
                 Logger.Log("Disconnecting from management interface");
 
@@ -774,8 +791,8 @@ namespace RenmeLin.VPN
                 if (tcpClient != null)
                 {
                     tcpClient.Close();
-                    // A fresh client replaces the closed one so a later connect starts clean.
-                    tcpClient = new TcpClient();
+                    // A later connect creates its own client.
+                    tcpClient = null;
                 }
 
             }

@@ -110,6 +110,30 @@ namespace RenmeLin.Tests
             _manager.IsForceTcp = true;
             ConnectAndWait(Servers());
             Assert.False(_manager.SelectedServer.IsUdp);
+            _manager.Disconnect();
+
+            // Forced TCP with no TCP server in the list: an error, not a crash.
+            lock (_statuses) _statuses.Clear();
+            _manager.Connect(Servers().Where(s => s.IsUdp).ToList(), "token", "token", false, false, null);
+            Assert.True(WaitFor(() => Saw(VPNStatus.Error)));
+        }
+
+        [Fact]
+        public void Connect_InUITestModeConnectsAtOnceAndAnnouncesTheServer()
+        {
+            Common.Utils.UITestMode = Common.UITestMode.OAuth;
+            try
+            {
+                var servers = Servers();
+                _manager.Connect(servers, "token", "token", false, false, null);
+                Assert.Equal(VPNStatus.Connected, _manager.CurrentStatus);
+                Assert.True(WaitFor(() => _defaultServer != null, 5));
+                Assert.Same(servers[0], _defaultServer);
+            }
+            finally
+            {
+                Common.Utils.UITestMode = null;
+            }
         }
 
         [Fact]
