@@ -232,7 +232,9 @@ namespace RenmeLin.Api
                         }
                         foreach (string ip in task.Result.Result.IPs ?? new List<string>())
                         {
-                            RenmeLinClient.API_BASE_BACKUPS.Add("https://" + ip + "/core/");
+                            // A later run of LoadConfig adds only the addresses not listed yet.
+                            if (!RenmeLinClient.API_BASE_BACKUPS.Contains("https://" + ip + "/core/"))
+                                RenmeLinClient.API_BASE_BACKUPS.Add("https://" + ip + "/core/");
                         }
                         // This probe still runs against GetApiBase(). It tests the main domain
                         // only while IsDomainBlocked is false. Once it is set, the probe tests the

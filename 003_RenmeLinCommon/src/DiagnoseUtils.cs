@@ -44,6 +44,8 @@ namespace RenmeLin.Common
 
         public static bool UninstallApp(App app)
         {
+            if (app.UninstallLink == null)
+                return false;
             app.UninstallLink = app.UninstallLink.Replace("\"", "");
 
             string cmd;
@@ -53,12 +55,12 @@ namespace RenmeLin.Common
             // branch.
             if (!app.UninstallLink.Contains("MsiExec.exe"))
             {
-                // regular installer
-                path = app.UninstallLink.Substring(0, app.UninstallLink.LastIndexOf("\\")); // path
-                cmd = app.UninstallLink.Replace(path, "").Replace("\\", ""); // command 
-                arguments = cmd.Substring(cmd.IndexOf(".exe") + 4); // arguments
-                cmd = cmd.Substring(0, cmd.IndexOf(".exe") + 4); // command without its arguments
-                path += "\\";
+                // regular installer: the folder ends at the last backslash before ".exe", in any
+                // case, so a path among the arguments stays with them
+                int exeEnd = app.UninstallLink.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) + 4;
+                path = app.UninstallLink.Substring(0, app.UninstallLink.LastIndexOf("\\", exeEnd - 1) + 1); // path
+                cmd = app.UninstallLink.Substring(path.Length, exeEnd - path.Length); // command without its arguments
+                arguments = app.UninstallLink.Substring(exeEnd); // arguments
             }
             else
             {
@@ -92,18 +94,20 @@ namespace RenmeLin.Common
                     };
                 }
 
-                Process uninstallProcess = new Process()
+                using (Process uninstallProcess = new Process()
                 {
                     StartInfo = startInfo,
-                };
-
-                uninstallProcess.Exited += uninstallProcess_Exited;
-                uninstallProcess.StartInfo.Verb = "runas";
-                uninstallProcess.Start();
-                // This blocks until the uninstaller exits and returns true whatever its exit code.
-                // It returns false only when an exception is thrown.
-                uninstallProcess.WaitForExit();
-                return true;
+                    EnableRaisingEvents = true,
+                })
+                {
+                    uninstallProcess.Exited += uninstallProcess_Exited;
+                    uninstallProcess.StartInfo.Verb = "runas";
+                    uninstallProcess.Start();
+                    // This blocks until the uninstaller exits and returns true whatever its exit
+                    // code. It returns false only when an exception is thrown.
+                    uninstallProcess.WaitForExit();
+                    return true;
+                }
             }
             catch (Exception)
             {

@@ -158,14 +158,17 @@ namespace RenmeLin.Installer
 
         private void Bootstrapper_ApplyComplete(object sender, ApplyCompleteEventArgs e)
         {
-            Exit(ActionResult.Success);
+            Exit(e.Status >= 0 ? ActionResult.Success : ActionResult.Failure);
         }
 
         private void Bootstrapper_PlanComplete(object sender, PlanCompleteEventArgs e)
         {
-            // A negative status is a failed HRESULT. In that case apply is not started.
+            // A negative status is a failed HRESULT. In that case apply is not started and the
+            // session ends with a failure.
             if (e.Status >= 0)
                 Engine.Apply(IntPtr.Zero);
+            else
+                Exit(ActionResult.Failure);
         }
     }
 }

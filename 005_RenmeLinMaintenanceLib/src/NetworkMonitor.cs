@@ -46,7 +46,10 @@ namespace RenmeLin.Maintenance.Lib
 
                 IsRunning = true;
                 this._tokenSource = new CancellationTokenSource();
-                Task.Factory.StartNew(this.Run, this._tokenSource.Token);
+                // Each loop keeps the token it was started with, so a Stop then Start ends the old
+                // loop even while it is inside a check.
+                var token = this._tokenSource.Token;
+                Task.Factory.StartNew(() => this.Run(token), token);
 
 
             } catch (Exception ex) {
@@ -66,9 +69,9 @@ namespace RenmeLin.Maintenance.Lib
             }
         }
 
-        private void Run() {
+        private void Run(CancellationToken token) {
             while (true) {
-                if (_tokenSource.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                     break;
 
                 var successOperation = true;
@@ -89,9 +92,9 @@ namespace RenmeLin.Maintenance.Lib
                 // other than CONNECTED or DISCONNECTED keeps successOperation true and takes the
                 // 10-second wait.
                 if (successOperation)
-                   _tokenSource.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(DEFAULT_WAIT_SEC));
+                   token.WaitHandle.WaitOne(TimeSpan.FromSeconds(DEFAULT_WAIT_SEC));
                 else
-                    _tokenSource.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(DEFAULT_RESTART_SEC));
+                    token.WaitHandle.WaitOne(TimeSpan.FromSeconds(DEFAULT_RESTART_SEC));
             }
         }
 

@@ -45,11 +45,12 @@ namespace RenmeLin.Models
                 {
                     _tickEnd = value;
                     RaisePropertyChanged("TickEnd");
-                    // Seconds and KbSec depend on TickEnd, so they are raised with it. TickStart
-                    // does not raise them, so setting TickStart after TickEnd leaves bound views
-                    // stale.
+                    // Seconds, MBs and Mbps depend on TickEnd, so they are raised with it.
+                    // TickStart does not raise them, so setting TickStart after TickEnd leaves bound
+                    // views stale.
                     RaisePropertyChanged("Seconds");
-                    RaisePropertyChanged("KbSec");
+                    RaisePropertyChanged("MBs");
+                    RaisePropertyChanged("Mbps");
                 }
             }
         }

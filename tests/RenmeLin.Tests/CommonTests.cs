@@ -98,16 +98,22 @@ namespace RenmeLin.Tests
         [Fact]
         public void UninstallApp_StartsTheUninstallerWithItsArguments()
         {
-            // An uninstaller that records the arguments it was started with.
+            // An uninstaller, its extension in upper case, that records the arguments it was
+            // started with.
             string dir = Path.Combine(Path.GetTempPath(), "uninstall" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            string uninstaller = Path.Combine(dir, "uninstall.exe");
-            File.WriteAllText(uninstaller, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+            string uninstaller = Path.Combine(dir, "uninstall.EXE");
+            File.WriteAllText(uninstaller, "#!/bin/sh\nprintf '%s\\n' \"$*\" > \"$(dirname \"$0\")/args.txt\"\n");
             System.Diagnostics.Process.Start("chmod", "+x \"" + uninstaller + "\"").WaitForExit();
             try
             {
-                Assert.True(DiagnoseUtils.UninstallApp(new App("Other VPN", "\"" + dir + "\\uninstall.exe\" /S")));
+                Assert.True(DiagnoseUtils.UninstallApp(new App("Other VPN", "\"" + dir + "\\uninstall.EXE\" /S")));
                 Assert.Equal("/S", File.ReadAllText(Path.Combine(dir, "args.txt")).Trim());
+
+                // A folder among the arguments stays with them. (Mono reads a backslash in the
+                // argument string as an escape: D:\\Logs arrives as D:\Logs.)
+                Assert.True(DiagnoseUtils.UninstallApp(new App("Other VPN", dir + "\\uninstall.EXE /S /D=D:\\\\Logs")));
+                Assert.Equal("/S /D=D:\\Logs", File.ReadAllText(Path.Combine(dir, "args.txt")).Trim());
             }
             finally
             {
@@ -136,9 +142,14 @@ namespace RenmeLin.Tests
             var test = new SpeedTest("local");
             test.ChangeFileSize(10);
             test.TickStart = 1000;
+            var changed = new System.Collections.Generic.List<string>();
+            test.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             test.TickEnd = 3500;
             Assert.Equal(4.0, test.MBs);
             Assert.Equal(32.0, test.Mbps);
+            // Views bound to the rates refresh when the end tick arrives.
+            Assert.Contains("MBs", changed);
+            Assert.Contains("Mbps", changed);
 
             test.ChangeFileSize(5);
             Assert.Equal(0, test.MBs);

@@ -395,21 +395,22 @@ namespace RenmeLin.Installer.Model
         private void SaveConfigurationFiles()
         {
             // Any failure is logged and swallowed, so the update goes on without the copies.
-            // Missing lists are skipped, and earlier copies are overwritten.
+            // Missing lists are skipped, and earlier copies are overwritten. The install path may
+            // or may not end with a separator: the registry's does, the default doesn't.
             try
             {
                 if (!Directory.Exists(TempFolder))
                 {
                     Directory.CreateDirectory(TempFolder);
                 }
-                if (File.Exists(InstallPath + DOMAIN_INCLUSION))
+                if (File.Exists(Path.Combine(InstallPath, DOMAIN_INCLUSION)))
                 {
-                    FileInfo inclusion = new FileInfo(InstallPath + DOMAIN_INCLUSION);
+                    FileInfo inclusion = new FileInfo(Path.Combine(InstallPath, DOMAIN_INCLUSION));
                     inclusion.CopyTo(TempFolder + "\\domains.txt", true);
                 }
-                if (File.Exists(InstallPath + DOMAIN_EXCLUSION))
+                if (File.Exists(Path.Combine(InstallPath, DOMAIN_EXCLUSION)))
                 {
-                    FileInfo exclusion = new FileInfo(InstallPath + DOMAIN_EXCLUSION);
+                    FileInfo exclusion = new FileInfo(Path.Combine(InstallPath, DOMAIN_EXCLUSION));
                     exclusion.CopyTo(TempFolder + "\\domainsEx.txt", true);
                 }
             }
@@ -536,13 +537,15 @@ namespace RenmeLin.Installer.Model
         {
             // The default registry view follows the bitness of the process. The value is returned
             // as stored and joined to file names without a separator.
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvdaLix");
-            if (key != null)
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\EvdaLix"))
             {
-                object folder = key.GetValue("InstallFolder");
-                if (folder != null)
+                if (key != null)
                 {
-                    return folder.ToString();
+                    object folder = key.GetValue("InstallFolder");
+                    if (folder != null)
+                    {
+                        return folder.ToString();
+                    }
                 }
             }
             return "";

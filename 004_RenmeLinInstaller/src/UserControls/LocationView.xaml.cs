@@ -54,7 +54,7 @@ namespace RenmeLin.Installer.UserControls
                 string newPath = folderDialog.SelectedPath;
                 // The last path segment is compared case-insensitively. For example, "C:\Apps"
                 // becomes "C:\Apps\EvdaLix", while "D:\evdalix" is kept as chosen.
-                if (newPath.Split(new[] {'\\'}).Last().ToLower() != "evdalix")
+                if (newPath.Split(new[] {'\\'}).Last().ToLowerInvariant() != "evdalix")
                     newPath = newPath + "\\EvdaLix";
 
                 ((Configuration) DataContext).InstallPath = newPath;
