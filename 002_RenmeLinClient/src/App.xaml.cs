@@ -337,8 +337,8 @@ namespace RenmeLin.Client
             }
             catch (Exception ex)
             {
-                // Any failure above wipes stored data; the splash may not have been shown in this
-                // case.
+                // Any failure above wipes stored data and ends the app, whose window may not have
+                // been shown, so that a relaunch starts clean.
                 Logger.Log("APP LAUNCH : Have to delete ISO", Logger.LogType.Init);
                 Logger.LogException(ex);
                 try
@@ -367,6 +367,7 @@ namespace RenmeLin.Client
                         Logger.LogException(es1s);
                     }
                 }
+                Shutdown();
             }
 
             // Setup RenmeLinClient

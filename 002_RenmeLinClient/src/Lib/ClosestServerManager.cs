@@ -85,9 +85,12 @@ namespace RenmeLin.Client.Lib {
       }
 
       try {
-        // Returns as soon as any one ping finishes, whether it succeeded or not. If that first
-        // ping failed, results can still be empty here and ERROR is raised.
-        Task.WaitAny(tasks.ToArray());
+        // Waits until one ping has succeeded, or until every ping has finished without one, in
+        // which case results is empty and ERROR is raised.
+        var pending = tasks.ToList();
+        while(results.Count == 0 && pending.Count > 0) {
+          pending.RemoveAt(Task.WaitAny(pending.ToArray()));
+        }
       } catch(AggregateException) {
         Logger.Log("Ping failed for server", Logger.LogType.Error);
       }
@@ -109,9 +112,12 @@ namespace RenmeLin.Client.Lib {
         // for every outcome, so a failed ping still counts as finished for WaitAny.
         if(e.Reply != null && e.Reply.Status == IPStatus.Success) {
           server.Ping = e.Reply.RoundtripTime;
-          result.Add(server);
+          lock(result) {
+            result.Add(server);
+          }
         }
         tcs.SetResult(e.Reply);
+        ping.Dispose();
       };
 
       // This overload uses Ping's default timeout of five seconds.

@@ -143,7 +143,7 @@ namespace RenmeLin.Client.Lib
                 if (result.Error == null && result.Result.HasValue)
                 {
                     //re-log if not connected
-                    if (!result.Result.Value && state.CurrentStatus == VPNStatus.None)
+                    if (!result.Result.Value && (state == null || state.CurrentStatus == VPNStatus.None))
                     {
                         Logger.Log("FORCE VPN RESTART", Logger.LogType.Verbose);
                         VPNHelper.OnVPNDisconnected();

@@ -51,7 +51,7 @@ namespace RenmeLin.Client.Lib
             try
             {
                 // Lower-casing makes "DE" and "de" share one cache entry and one file name.
-                country = country.ToLower();
+                country = country.ToLowerInvariant();
                 // Tries the downloaded copy first, then the bundled asset, then the default image.
                 if (!_alertCache.ContainsKey(country))
                 {
@@ -79,7 +79,7 @@ namespace RenmeLin.Client.Lib
             // the old entry.
             if (uri.IsAbsoluteUri && uri.IsFile)
             {
-                if (!File.Exists(uri.AbsolutePath))
+                if (!File.Exists(uri.LocalPath))
                 {
                     uri = DefaultImageUri;
                 }
@@ -97,10 +97,10 @@ namespace RenmeLin.Client.Lib
                 var url = string.Format(ALERT_URL, country);
                 var request = (HttpWebRequest)WebRequest.Create(url);
 
-                var response = await request.GetResponseAsync();
-                var responseStream = response.GetResponseStream();
-                // An unknown length arrives as -1 and makes this constructor throw, so null is
-                // returned and the bundled asset is tried.
+                // An unknown length arrives as -1 and makes the MemoryStream constructor throw, so
+                // null is returned and the bundled asset is tried.
+                using (var response = await request.GetResponseAsync())
+                using (var responseStream = response.GetResponseStream())
                 using (var memoryStream = new MemoryStream((int)response.ContentLength))
                 {
                     responseStream.CopyTo(memoryStream);

@@ -85,9 +85,13 @@ namespace RenmeLin.Client.Lib
                 {
                     MaintenanceHelper.ChangeDNSServer("127.0.0.1");
                 }
-                // Not awaited, so SetMode returns before the proxy starts, and the proxy's
-                // exceptions go unobserved.
-                var task = Task.Factory.StartNew(() => MaintenanceHelper.StartDnsProxy(state.SelectedServer.Host, mode.Value, DnsLog));
+                // Not awaited, so SetMode returns before the proxy starts. A proxy that fails to
+                // start leaves nothing answering on 127.0.0.1, so the public servers are set back.
+                var task = Task.Factory.StartNew(() =>
+                {
+                    if (!MaintenanceHelper.StartDnsProxy(state.SelectedServer.Host, mode.Value, DnsLog))
+                        MaintenanceHelper.ChangeDNSServer("8.8.8.8,8.8.4.4");
+                });
             }
         }
 

@@ -65,7 +65,7 @@ namespace RenmeLin.Client.Lib
         {
             Logger.Log("Maintenance channel closed", Logger.LogType.Variable);
 
-            ((ICommunicationObject)_maintenanceService).Closed -= MaintenanceHelper_Closed;
+            ((ICommunicationObject)sender).Closed -= MaintenanceHelper_Closed;
             _maintenanceService = null;
 
             ForceDisconnect();
@@ -81,8 +81,9 @@ namespace RenmeLin.Client.Lib
             try
             {
                 Logger.Log("Maintenance channel faulted", Logger.LogType.Variable);
-                ((ICommunicationObject)_maintenanceService).Faulted -= MaintenanceHelper_Faulted;
-                ((ICommunicationObject)_maintenanceService).Abort();
+                // The sender, not the cached field, which a restart may have replaced or cleared.
+                ((ICommunicationObject)sender).Faulted -= MaintenanceHelper_Faulted;
+                ((ICommunicationObject)sender).Abort();
             }
             catch (Exception ex)
             {
@@ -132,8 +133,11 @@ namespace RenmeLin.Client.Lib
 
             try
             {
-                // Any running DNS proxy is stopped first, so a start always replaces it.
+                // Any running DNS proxy is stopped first, so a start always replaces it. The stop's
+                // success resets the shared counter, so this start's count is put back after it.
+                int retry = _retry;
                 StopDnsProxy();
+                _retry = retry;
                 Logger.Log(string.Format("Start DNS PROXY: Server: {0} - Mode: {1}", serverIP, mode.ToString()), Logger.LogType.Variable);
                 var fileToUse = GetDNSDomainFile(mode);
 

@@ -28,6 +28,8 @@ namespace RenmeLin.Client.Lib
 
         public void StopShining()
         {
+            // Also drops a request still waiting for the template.
+            shouldShine = false;
             if (isRunning && storyboard != null && imgShine != null)
             {
                 isRunning = false;

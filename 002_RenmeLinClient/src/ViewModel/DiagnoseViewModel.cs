@@ -390,18 +390,22 @@ namespace RenmeLin.Client.ViewModel
 
                 case VPNStatus.AuthFailure:
                     // The first three failures are ignored (counter 0, 1, 2). The fourth turns the
-                    // tunnel off if it is on and moves past the step.
+                    // tunnel off if it is on, whose None event then moves past the step, or else
+                    // moves past it at once.
                     if (_watingTB < 3)
                     {
                         _watingTB++;
                         return;
                     }
+                    SendLog("EvdaLix connection Error");
                     if (Locator.MainViewModel.IsFlicked)
                     {
                         Locator.MainViewModel.ToggleConnCommand.Execute(null);
                     }
-                    SendLog("EvdaLix connection Error");
-                    PlayNext();
+                    else
+                    {
+                        PlayNext();
+                    }
                     break;
                 case VPNStatus.Error:
                     SendLog("EvdaLix connection Error");
@@ -616,6 +620,8 @@ namespace RenmeLin.Client.ViewModel
                         // it.
                         _oldDnsLog = IntelliHelper.GetInstance().DnsLog;
                         IntelliHelper.GetInstance().DnsLog = DnsLog.Verbose;
+                        // Each connect attempt gets its own grace of three auth failures.
+                        _watingTB = 0;
                         Locator.MainViewModel.ToggleConnCommand.Execute(null);
 
                         // While connecting or registering, the VPN status events advance the
@@ -1047,7 +1053,8 @@ namespace RenmeLin.Client.ViewModel
         {
             using (Package zip = System.IO.Packaging.Package.Open(zipFilename, FileMode.OpenOrCreate))
             {
-                string destFilename = Utils.GetApplicationDataDirectory() + "\\" + Path.GetFileName(fileToAdd);
+                // A part name is relative, so it is the file name alone.
+                string destFilename = Path.GetFileName(fileToAdd);
                 Uri uri = PackUriHelper.CreatePartUri(new Uri(destFilename, UriKind.Relative));
                 // A part with the same name is replaced rather than added twice.
                 if (zip.PartExists(uri))
@@ -1102,7 +1109,8 @@ namespace RenmeLin.Client.ViewModel
 
                         var package = new FileInfo(packageTmp);
                         // The continuation runs on a thread-pool thread once the upload task ends;
-                        // it removes the temp zip and disposes the log files.
+                        // it removes the temp zip, disposes the log files and reports whether the
+                        // upload went through.
                         new RenmeLinClient().SendLog(Utils.SafeRestore("STORE_USER"), UserMessage == null ? "" : UserMessage, package)
                         .ContinueWith(task =>
                         {
@@ -1113,7 +1121,16 @@ namespace RenmeLin.Client.ViewModel
                                 {
                                     zippedLogFile.Dispose();
                                 }
-                                Messenger.Default.Send("DIAGNOSE_REPORT_SENT");
+                                if (task.Result.Result)
+                                {
+                                    Messenger.Default.Send("DIAGNOSE_REPORT_SENT");
+                                }
+                                else
+                                {
+                                    // A failed upload allows another attempt.
+                                    SendReport = false;
+                                    Messenger.Default.Send("DIAGNOSE_REPORT_FAILED");
+                                }
                             }
                             catch (Exception ee)
                             {

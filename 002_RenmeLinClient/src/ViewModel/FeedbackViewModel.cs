@@ -105,6 +105,7 @@ namespace RenmeLin.Client.ViewModel
             catch (Exception ex)
             {
                 Logger.LogException(ex, Logger.LogType.EXCEPTION);
+                IsBusy = false;
             }
         }
 
@@ -114,8 +115,7 @@ namespace RenmeLin.Client.ViewModel
             {
                 // The part name uses only the file name, so two logs with equal names in different
                 // folders keep only the last one.
-                var path = Utils.GetApplicationDataDirectory() + @"\" + Path.GetFileName(fileToAdd);
-                var destFilename = PackUriHelper.CreatePartUri(new Uri(path, UriKind.Relative));
+                var destFilename = PackUriHelper.CreatePartUri(new Uri(Path.GetFileName(fileToAdd), UriKind.Relative));
                 if (zip.PartExists(destFilename))
                 {
                     zip.DeletePart(destFilename);

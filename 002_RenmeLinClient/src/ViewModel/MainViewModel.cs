@@ -552,7 +552,7 @@ namespace RenmeLin.Client.ViewModel
                                 SelectedCountry = Countries.FirstOrDefault(a => a.Code == selectedCountry.Code);
                                 registeredCountry = SelectedCountry;
                             }
-                            else
+                            else if (Countries != null)
                             {
                                 SelectedCountry = Countries.FirstOrDefault();
                             }
@@ -805,16 +805,17 @@ namespace RenmeLin.Client.ViewModel
                 if (Countries != null)
                     Countries.Clear();
 
+                // TCP is turned off before the wipe, since IsTcp reads the stored value.
+                if (IsTcp)
+                    TcpCommand.Execute(null);
+
                 // All stored preferences are wiped first. The commands below then write fresh
-                // values: switch off, TCP off, notifications on, startup on, vigilant on.
+                // values: switch off, notifications on, startup on, vigilant on.
                 IsolatedStorageSettings.ApplicationSettings.Clear();
                 IsolatedStorageSettings.ApplicationSettings.Save();
 
                 if (IsFlicked)
                     ToggleConnCommand.Execute(null);
-
-                if (IsTcp)
-                    TcpCommand.Execute(null);
 
                 if (!IsNotifications)
                     DesktopNotificationsCommand.Execute(null);
@@ -1134,7 +1135,7 @@ namespace RenmeLin.Client.ViewModel
             else
             {
                 Status = ClientStatus.Disconnected;
-                isBusy = false;
+                IsBusy = false;
                 IsRegistered = true;
 
                 Register();
@@ -1342,6 +1343,8 @@ namespace RenmeLin.Client.ViewModel
 
             if (response.Result != null)
             {
+                // The API answered, so the count of failed calls in a row starts again.
+                _registerCount = 0;
                 Logger.Log("OnRegisterComplete Status: " + response.Result.Status, Logger.LogType.Info);
 
                 if (response.Result.Status == "FAILURE")
@@ -1546,14 +1549,15 @@ namespace RenmeLin.Client.ViewModel
 
                 var totalByteCount = readCount + writeCount;
 
-                // The limit is on growth since the last accepted sample, in whole thousands of
-                // bytes, and it is not divided by elapsed time. Example: previous 10,000,000 and
-                // new total 30,000,000 give 20,000 > 15000, so the sample is dropped and the
-                // baseline stays at 10,000,000. Because the baseline starts at 0, a first sample
-                // above about 15,000,000 bytes is dropped as well.
+                // The limit is on growth since the last sample, in whole thousands of bytes, and
+                // it is not divided by elapsed time. Example: previous 10,000,000 and new total
+                // 30,000,000 give 20,000 > 15000, so the sample is dropped; it still becomes the
+                // baseline, so the next sample is measured from it. Because the baseline starts
+                // at 0, a first sample above about 15,000,000 bytes is dropped as well.
                 if ((totalByteCount - totalPreviousByteCount) / 1000 > 15000) //15 mb/s
                 {
                     Logger.Log(">>> speed too fast - filtering", Logger.LogType.Limbo);
+                    totalPreviousByteCount = totalByteCount;
                     return;
                 }
 

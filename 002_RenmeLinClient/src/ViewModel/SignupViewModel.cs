@@ -279,7 +279,7 @@ namespace RenmeLin.Client.ViewModel
                 passwordHint = (passwordHint == String.Empty ? Strings.PasswordHintUppercase : passwordHint);
             }
 
-            if (Regex.IsMatch(password, "[!,@,#,$,%,^,&,*,?,_,~,-,£,(,)]", RegexOptions.ECMAScript))
+            if (Regex.IsMatch(password, "[!,@,#,$,%,^,&,*,?,_,~,\\-,£,(,)]", RegexOptions.ECMAScript))
             {
                 strength++;
             }

@@ -78,13 +78,17 @@ namespace RenmeLin.Client.ViewModel
 
                     // The cached user is updated before the server answers, so a repeat confirm
                     // with the same handle goes straight to the browser. IsBusy stays set on that
-                    // path.
+                    // path. A failed update puts the old handle back, so the next confirm sends
+                    // it again.
                     if (TwitterID != mainViewModel.RegisteredUser.TwitterId)
                     {
+                        var oldTwitterId = mainViewModel.RegisteredUser.TwitterId;
                         mainViewModel.RegisteredUser.TwitterId = TwitterID;
                         new RenmeLinClient().UpdateTwitter(Utils.SafeRestore("STORE_USER"),
                             Utils.SafeRestore("STORE_PASS"), TwitterID).ContinueWith((task) =>
                         {
+                            if (task.Result.Error != null || task.Result.Result != true)
+                                mainViewModel.RegisteredUser.TwitterId = oldTwitterId;
                             OnUpdateComplete(task.Result);
                         });
                     }

@@ -151,18 +151,18 @@ namespace RenmeLin.Client.ViewModel
 
             ResendEmailCommand = new RelayCommand(() =>
                 {
-                    IsBusy = true;
                     // A resend is requested only while no Registration has been received. After
-                    // OnRegisterComplete stores one, this command sets IsBusy and sends nothing.
+                    // OnRegisterComplete stores one, this command does nothing.
                     if (this.Registration == null)
                     {
+                        IsBusy = true;
                         RenmeLinClient client = new RenmeLinClient();
                         client.ResendVerificationEmail(Utils.SafeRestore("STORE_USER"), Utils.SafeRestore("STORE_PASS"))
                             .ContinueWith((task) =>
                                 {
-                                    // The continuation runs whenever the request task ends,
-                                    // whatever its outcome.
-                                    IsSent = true;
+                                    // The continuation runs whenever the request task ends; the
+                                    // mail is shown as sent only when the request went through.
+                                    IsSent = task.Result.Result;
                                     IsBusy = false;
                                 });
                     }

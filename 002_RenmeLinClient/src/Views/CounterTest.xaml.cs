@@ -48,6 +48,7 @@ namespace RenmeLin.Client.Views
             timer.Interval = new TimeSpan(0, 0, 0, 0, 400);
             timer.Tick += timer_Tick;
             timer.Start();
+            Closed += (s, args) => timer.Stop();
         }
 
         void timer_Tick(object sender, EventArgs e)

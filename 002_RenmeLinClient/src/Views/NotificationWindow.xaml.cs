@@ -75,11 +75,13 @@ namespace RenmeLin.Client.Views
 
         async public void ShowNotif(bool isConnected = false, bool autoconnect = false)
         {
+            // An update offer on show is replaced by the connection grids.
+            bool wasUpdate = gridUpdate.Visibility == Visibility.Visible;
             gridUpdate.Visibility = Visibility.Collapsed;
             if (!IsShowing)
             {
-                // Stored only on the first show. Later calls compare against the state the pop-up
-                // opened with.
+                // Stored on the first show and on each change, so later calls compare against the
+                // state shown.
                 lastConnectionState = isConnected;
                 IsShowing = true;
                 // The grid content is filled before Show, so the first visible frame already has
@@ -96,8 +98,9 @@ namespace RenmeLin.Client.Views
             {
                 // The hide timer is not restarted here, so the pop-up still closes on its first
                 // schedule.
-                if (lastConnectionState != isConnected)
+                if (lastConnectionState != isConnected || wasUpdate)
                 {
+                    lastConnectionState = isConnected;
                     await ShowGrids(isConnected, autoconnect);
                 }
             }
@@ -126,6 +129,7 @@ namespace RenmeLin.Client.Views
                     {
                         if (locator.MainViewModel.SelectedCountry.Index == -1)
                         {
+                            txtConnectionJoke.Text = string.Empty;
                             if (locator.MainViewModel.RegisteredUser.OrderedFastestServers != null)
                             {
                                 VPNServer serverLoc = locator.MainViewModel.RegisteredUser.OrderedFastestServers.FirstOrDefault<VPNServer>();
@@ -224,6 +228,7 @@ namespace RenmeLin.Client.Views
             if (this.IsShowing)
             {
                 Storyboard storyboard = this.Resources["StoryboardFadeOut"] as Storyboard;
+                storyboard.Completed -= storyboard_Completed;
                 storyboard.Completed += storyboard_Completed;
                 storyboard.Begin();
             }

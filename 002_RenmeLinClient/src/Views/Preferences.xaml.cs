@@ -49,14 +49,14 @@ namespace RenmeLin.Client.Views
                         this.Dispatcher.BeginInvoke((Action)(() =>
                         {
                             scrollDomains.ScrollToEnd();
-                            lstDomains.SelectedIndex = lstDomains.Items.Count;
+                            lstDomains.SelectedIndex = lstDomains.Items.Count - 1;
                         }));
                         break;
                     case "PREF_CURRENT_DOMAIN_EX_SCROLL":
                         this.Dispatcher.BeginInvoke((Action)(() =>
                         {
                             scrollExcludeDomains.ScrollToEnd();
-                            lstExcludeDomains.SelectedIndex = lstExcludeDomains.Items.Count;
+                            lstExcludeDomains.SelectedIndex = lstExcludeDomains.Items.Count - 1;
                         }));
                         break;
                     default:

@@ -35,6 +35,7 @@ namespace RenmeLin.Client.Views
             InitializeComponent();
             this.MouseLeftButtonDown += TwitterWindow_MouseLeftButtonDown;
             this.Loaded += this.TwitterWindow_Loaded;
+            Closed += (s, e) => Messenger.Default.Unregister(this);
         }
 
         /// <summary>
@@ -61,6 +62,8 @@ namespace RenmeLin.Client.Views
             this.MouseLeftButtonDown -= TwitterWindow_MouseLeftButtonDown;
             this.MouseLeftButtonDown += TwitterWindow_MouseLeftButtonDown;
 
+            // Registered once: a second Loaded replaces the earlier registration.
+            Messenger.Default.Unregister<string>(this);
             Messenger.Default.Register<string>(this, (param) =>
             {
                 if (param == "MESS_TWITTER_LAUNCHBROWSER")
@@ -118,11 +121,11 @@ namespace RenmeLin.Client.Views
         {
             // The counter starts at 1, so successive ticks show frames 2, 3 and 4. After the third
             // tick, about 360 ms, the timer stops and the confirmation view replaces the tweet
-            // view.
+            // view. A timer started by a second press stops at its first tick past that.
             animationTwitterCounter++;
             imgTwitter.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("../Assets/tweet_window_graphic_" + (animationTwitterCounter % 5) + ".png", UriKind.Relative));
 
-            if (animationTwitterCounter == 4)
+            if (animationTwitterCounter >= 4)
             {
                 ((DispatcherTimer)sender).Stop();
                 SwapViews(gridTweet, gridConfirmation);

@@ -1,6 +1,7 @@
 using GalaSoft.MvvmLight.Threading;
 using System;
 using System.ComponentModel;
+using System.Threading;
 using System.Windows.Threading;
 using RenmeLin.Client.Lib;
 using RenmeLin.Common;
@@ -42,19 +43,22 @@ namespace RenmeLin.Api {
 
     private void onTick(object sender, EventArgs e) {
       // The ping runs off the UI thread; stopping the timer and the callbacks go back through the
-      // dispatcher.
+      // dispatcher. A ping may outlast the interval, so workers overlap: the count is incremented
+      // atomically, and only the first worker to reach the dispatcher while the timer still runs
+      // calls back.
       BackgroundHelper.DoWork(delegate (object s, DoWorkEventArgs args) {
         if (Utils.PingEvdaLix()) {
           DispatcherHelper.CheckBeginInvokeOnUI(() => {
+            if (!((DispatcherTimer)sender).IsEnabled) return;
             ((DispatcherTimer)sender).Stop();
             callback();
           });
         }
         else {
           Logger.Log("no internet connection yet", Logger.LogType.Info);
-          countFailedAttemps++;
-          if (countFailedAttemps == MaxFailedAttemps) {
+          if (Interlocked.Increment(ref countFailedAttemps) == MaxFailedAttemps) {
             DispatcherHelper.CheckBeginInvokeOnUI(() => {
+              if (!((DispatcherTimer)sender).IsEnabled) return;
               ((DispatcherTimer)sender).Stop();
               errorCallback();
             });
