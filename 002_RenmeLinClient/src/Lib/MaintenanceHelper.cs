@@ -391,14 +391,15 @@ namespace RenmeLin.Client.Lib
                 try
                 {
                     string userSID = WindowsIdentity.GetCurrent().User.ToString();
-                    var userRegistryKey = Microsoft.Win32.Registry.Users.OpenSubKey(userSID + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
-
-                    var proxyServer = (string)userRegistryKey.GetValue("ProxyServer");
-                    var proxyEnable = (int)userRegistryKey.GetValue("ProxyEnable");
-
-                    if (proxyServer != null && proxyServer.Contains("127."))
+                    using (var userRegistryKey = Microsoft.Win32.Registry.Users.OpenSubKey(userSID + "\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true))
                     {
-                        RenmeLin.Common.InternetSettings.SetProxyConfig(userSID, 0, "");
+                        var proxyServer = (string)userRegistryKey.GetValue("ProxyServer");
+                        var proxyEnable = (int)userRegistryKey.GetValue("ProxyEnable");
+
+                        if (proxyServer != null && proxyServer.Contains("127."))
+                        {
+                            RenmeLin.Common.InternetSettings.SetProxyConfig(userSID, 0, "");
+                        }
                     }
                 }
                 catch (Exception ex)
