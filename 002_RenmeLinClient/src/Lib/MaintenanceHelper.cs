@@ -475,6 +475,7 @@ namespace RenmeLin.Client.Lib
             process.Start();
 
             process.WaitForExit();
+            process.Dispose();
             _maintenanceService = null;
 
             Logger.Log("Maintenance Service installed", Logger.LogType.Constant);
@@ -498,6 +499,7 @@ namespace RenmeLin.Client.Lib
             process.Start();
 
             process.WaitForExit();
+            process.Dispose();
             _maintenanceService = null;
 
             Logger.Log("Maintenance Service desinstalled", Logger.LogType.Constant);
@@ -522,6 +524,7 @@ namespace RenmeLin.Client.Lib
             process.Start();
 
             process.WaitForExit();
+            process.Dispose();
             _maintenanceService = null;
 
             Logger.Log("Maintenance Service restarted", Logger.LogType.Constant);
@@ -555,6 +558,7 @@ namespace RenmeLin.Client.Lib
                 process.Start();
 
                 process.WaitForExit();
+                process.Dispose();
                 _maintenanceService = null;
 
                 Logger.Log("Maintenance Service started", Logger.LogType.Constant);

@@ -427,12 +427,12 @@ namespace RenmeLin.Client.Models
             }
 
             // The stream lists are not created in the constructor, so a null one is skipped. While
-            // a list holds more than ten items, the item at index 9 is removed.
+            // a list holds more than ten items, the item past the tenth is removed.
             if (collectionToReduce != null)
             {
                 while (collectionToReduce.Count > 10)
                 {
-                    collectionToReduce.RemoveAt(9);
+                    collectionToReduce.RemoveAt(10);
                 }
             }
         }

@@ -511,22 +511,31 @@ namespace RenmeLin.Client.ViewModel
             if (!IsBusy)
             {
                 IsBusy = true;
-                CheckFile(DomainFileFullPath);
-                
-                string domainToAdd = ValidateAndStripDomain(DomainToAdd);
-
-                // The duplicate check is case-insensitive and runs against the in-memory list.
-                // Invalid or duplicate input stays in the text box; it is cleared only after a
-                // successful append.
-                if (domainToAdd != null
-                    && !CurrentDomains.Any((a) => a.ToLower() == domainToAdd.ToLower()))
+                try
                 {
-                    using (StreamWriter sw = File.AppendText(DomainFileFullPath))
-                    {
-                        sw.WriteLine(domainToAdd);
-                    }
+                    CheckFile(DomainFileFullPath);
+                
+                    string domainToAdd = ValidateAndStripDomain(DomainToAdd);
 
-                    DomainToAdd = "";
+                    // The duplicate check is case-insensitive and runs against the in-memory list.
+                    // Invalid or duplicate input stays in the text box; it is cleared only after a
+                    // successful append.
+                    if (domainToAdd != null
+                        && !CurrentDomains.Any((a) => a.ToLower() == domainToAdd.ToLower()))
+                    {
+                        using (StreamWriter sw = File.AppendText(DomainFileFullPath))
+                        {
+                            sw.WriteLine(domainToAdd);
+                        }
+
+                        DomainToAdd = "";
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A file held by the watcher must not leave IsBusy set, or every later edit
+                    // is ignored.
+                    Logger.LogException(ex);
                 }
 
                 IsBusy = false;
@@ -541,18 +550,25 @@ namespace RenmeLin.Client.ViewModel
             if (!IsBusy)
             {
                 IsBusy = true;
-                CheckFile(DomainExFileFullPath);
-
-                string domainToExclude = ValidateAndStripDomain(DomainToExclude);
-
-                if (domainToExclude != null
-                    && !CurrentExcludeDomains.Any((a) => a.ToLower() == domainToExclude.ToLower()))
+                try
                 {
-                    using (StreamWriter sw = File.AppendText(DomainExFileFullPath))
+                    CheckFile(DomainExFileFullPath);
+
+                    string domainToExclude = ValidateAndStripDomain(DomainToExclude);
+
+                    if (domainToExclude != null
+                        && !CurrentExcludeDomains.Any((a) => a.ToLower() == domainToExclude.ToLower()))
                     {
-                        sw.WriteLine(domainToExclude);
+                        using (StreamWriter sw = File.AppendText(DomainExFileFullPath))
+                        {
+                            sw.WriteLine(domainToExclude);
+                        }
+                        DomainToExclude = string.Empty;
                     }
-                    DomainToExclude = string.Empty;
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex);
                 }
 
                 IsBusy = false;
@@ -607,23 +623,30 @@ namespace RenmeLin.Client.ViewModel
             if (!IsBusy)
             {
                 IsBusy = true;
-                CheckFile(DomainFileFullPath);
-
-                if (!String.IsNullOrWhiteSpace(domain)
-                   && CurrentDomains.Any((a) => a.ToLower() == domain.ToLower()))
+                try
                 {
-                    // Rereads the file rather than using CurrentDomains, so lines written since
-                    // the last refresh are kept.
-                    string[] domains = File.ReadAllLines(DomainFileFullPath);
-                    List<String> newDomains = new List<String>();
+                    CheckFile(DomainFileFullPath);
 
-                    foreach (string tempDomain in domains)
+                    if (!String.IsNullOrWhiteSpace(domain)
+                       && CurrentDomains.Any((a) => a.ToLower() == domain.ToLower()))
                     {
-                        if (tempDomain.ToLower() != domain.ToLower())
-                            newDomains.Add(tempDomain);
-                    }
+                        // Rereads the file rather than using CurrentDomains, so lines written since
+                        // the last refresh are kept.
+                        string[] domains = File.ReadAllLines(DomainFileFullPath);
+                        List<String> newDomains = new List<String>();
 
-                    File.WriteAllLines(DomainFileFullPath, newDomains.ToArray());
+                        foreach (string tempDomain in domains)
+                        {
+                            if (tempDomain.ToLower() != domain.ToLower())
+                                newDomains.Add(tempDomain);
+                        }
+
+                        File.WriteAllLines(DomainFileFullPath, newDomains.ToArray());
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex);
                 }
 
                 IsBusy = false;
@@ -638,21 +661,28 @@ namespace RenmeLin.Client.ViewModel
             if (!IsBusy)
             {
                 IsBusy = true;
-                CheckFile(DomainExFileFullPath);
-
-                if (!String.IsNullOrWhiteSpace(domain)
-                   && CurrentExcludeDomains.Any((a) => a.ToLower() == domain.ToLower()))
+                try
                 {
-                    string[] domains = File.ReadAllLines(DomainExFileFullPath);
-                    List<String> newDomains = new List<String>();
+                    CheckFile(DomainExFileFullPath);
 
-                    foreach (string tempDomain in domains)
+                    if (!String.IsNullOrWhiteSpace(domain)
+                       && CurrentExcludeDomains.Any((a) => a.ToLower() == domain.ToLower()))
                     {
-                        if (tempDomain.ToLower() != domain.ToLower())
-                            newDomains.Add(tempDomain);
-                    }
+                        string[] domains = File.ReadAllLines(DomainExFileFullPath);
+                        List<String> newDomains = new List<String>();
 
-                    File.WriteAllLines(DomainExFileFullPath, newDomains.ToArray());
+                        foreach (string tempDomain in domains)
+                        {
+                            if (tempDomain.ToLower() != domain.ToLower())
+                                newDomains.Add(tempDomain);
+                        }
+
+                        File.WriteAllLines(DomainExFileFullPath, newDomains.ToArray());
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(ex);
                 }
 
                 IsBusy = false;
