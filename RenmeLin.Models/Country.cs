@@ -41,11 +41,11 @@ namespace RenmeLin.Models
         /// Parameters are assigned in order index, code, name, while the callers pass code before
         /// name.
         /// </summary>
-        public Country(int index, string _code, string _name)
+        public Country(int index, string code, string name)
         {
             this.Index = index;
-            this.Code = _code;
-            this.Name = _name;
+            this.Code = code;
+            this.Name = name;
         }
     }
 }
