@@ -161,13 +161,13 @@ namespace RenmeLin.VPN
             this.Intellibear = intellibear;
             this.ScrambleBear = scramblebear;
 
-            bool sameServers = false;
-            // sameServers ends up true when a different list instance is passed in. That resets
+            bool serversChanged = false;
+            // serversChanged ends up true when a different list instance is passed in. That resets
             // selection to the first server. Passing the same instance again advances to the next
             // server instead.
             if (_servers != servers)
             {
-                sameServers = true;
+                serversChanged = true;
                 servers = _servers;
             }
 
@@ -176,7 +176,7 @@ namespace RenmeLin.VPN
             // reports Error.
             if (IsForceTcp)
                 SelectedServer = servers.FirstOrDefault(e => e.IsUdp == false);
-            else if (SelectedServer == null || sameServers)
+            else if (SelectedServer == null || serversChanged)
             {
                 selectedServerIndex = 0;
                 SelectedServer = servers.FirstOrDefault();
