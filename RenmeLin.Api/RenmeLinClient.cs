@@ -346,8 +346,7 @@ namespace RenmeLin.Api
                 // thumbprint as the bundled CA. AllowUnknownCertificateAuthority lets an untrusted
                 // root through Build, so this thumbprint comparison is the check that pins the
                 // root.
-                bool flag = x509Chain.Build(new X509Certificate2(cert)) && x509Chain.ChainElements[x509Chain.ChainElements.Count - 1].Certificate.Thumbprint == x509Certificate.Thumbprint;
-                if (flag)
+                if (x509Chain.Build(new X509Certificate2(cert)) && x509Chain.ChainElements[x509Chain.ChainElements.Count - 1].Certificate.Thumbprint == x509Certificate.Thumbprint)
                 {
                     result = true;
                 }
