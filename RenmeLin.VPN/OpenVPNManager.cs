@@ -295,8 +295,8 @@ namespace RenmeLin.VPN
 
                 Logger.Log("servers and ports arguments: " + serversAndPorts);
 
-                string utunNodeName = TapManager.GetNodeName();
-                Logger.Log("Dev node: " + utunNodeName);
+                string devNodeName = TapManager.GetNodeName();
+                Logger.Log("Dev node: " + devNodeName);
                 // Intellibear adds --route-nopull and no default gateway redirect. The other
                 // branch adds --redirect-gateway def1 and --block-outside-dns so all traffic and
                 // DNS go through the tunnel.
@@ -308,8 +308,8 @@ namespace RenmeLin.VPN
                                                                         " --management-hold --auth-user-pass --management-query-passwords " +
                                                                         "--comp-lzo --hand-window 40 " +
                                                                         "--script-security 3 --cipher AES-256-CBC --auth SHA256 --route-delay 2 --route-method exe --route-nopull --register-dns " +
-                                                                        (String.IsNullOrWhiteSpace(utunNodeName) ? "" : "--dev-node \"" + utunNodeName + "\" ") +
-                                                                        (NetworkHelper.CanSetIpv6(utunNodeName) ? "" : string.Format("--win-sys \"{0}\" ", GetExePath())) +
+                                                                        (String.IsNullOrWhiteSpace(devNodeName) ? "" : "--dev-node \"" + devNodeName + "\" ") +
+                                                                        (NetworkHelper.CanSetIpv6(devNodeName) ? "" : string.Format("--win-sys \"{0}\" ", GetExePath())) +
                                                                         (ScrambleBear ? "--proto tcp --socks-proxy 127.0.0.1 45578 --socks-proxy-retry " : ""),
                                                                         GetAuthPath() + "ca.crt", GetAuthPath() + "key.crt", GetAuthPath() + "key.key");
                 }
@@ -321,8 +321,8 @@ namespace RenmeLin.VPN
                                                                         " --management-hold --auth-user-pass --management-query-passwords " +
                                                                         "--comp-lzo --hand-window 40 " +
                                                                         "--script-security 3 --cipher AES-256-CBC --auth SHA256 --block-outside-dns --route-delay 2 --route-method exe --redirect-gateway def1 --register-dns " +
-                                                                        (String.IsNullOrWhiteSpace(utunNodeName) ? "" : "--dev-node \"" + utunNodeName + "\" ") +
-                                                                        (NetworkHelper.CanSetIpv6(utunNodeName) ? "" : string.Format("--win-sys \"{0}\" ", GetExePath())) +
+                                                                        (String.IsNullOrWhiteSpace(devNodeName) ? "" : "--dev-node \"" + devNodeName + "\" ") +
+                                                                        (NetworkHelper.CanSetIpv6(devNodeName) ? "" : string.Format("--win-sys \"{0}\" ", GetExePath())) +
                                                                         (ScrambleBear ? "--proto tcp --socks-proxy 127.0.0.1 45578 --socks-proxy-retry " : ""),
                                                                         GetAuthPath() + "ca.crt", GetAuthPath() + "key.crt", GetAuthPath() + "key.key");
                 }
