@@ -510,9 +510,8 @@ namespace RenmeLin.VPN
                     // Sent in reply to the process's credential prompt, caused by
                     // --management-query-passwords. Both values are escaped and quoted as
                     // management arguments.
-                    string escapedPassword = EscapeManagementValue(password);
                     AddToSend("username \"Auth\" \"" + EscapeManagementValue(pin) + "\"");
-                    AddToSend("password \"Auth\" \"" + escapedPassword + "\"");
+                    AddToSend("password \"Auth\" \"" + EscapeManagementValue(password) + "\"");
                 }
                 else
                 {
