@@ -38,7 +38,7 @@ namespace RenmeLin.Common
         /// </summary>
         public static UITestMode? UITestMode { get; set; }
 
-        public static bool IsHigherThenXp
+        public static bool IsHigherThanXp
         {
             get { return Environment.OSVersion.Version.Major >= 6; }
         }
@@ -48,7 +48,7 @@ namespace RenmeLin.Common
         /// </summary>
         public static bool IsAdapterV3
         {
-            get { return IsHigherThenXp; }
+            get { return IsHigherThanXp; }
         }
 
         public static bool Is64bit()

@@ -115,7 +115,7 @@ namespace RenmeLin.Client.Lib
                     {
                         Logger.Log("Port 53 is available");
                     }
-                    _intellibearSupported = _intellibearSupported.Value && IncompatibleRoutes() && Utils.IsHigherThenXp;
+                    _intellibearSupported = _intellibearSupported.Value && IncompatibleRoutes() && Utils.IsHigherThanXp;
                     if (_intellibearSupported.Value)
                     {
                         Logger.Log("Intellibear supported");
