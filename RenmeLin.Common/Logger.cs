@@ -163,8 +163,8 @@ namespace RenmeLin.Common {
             var dirFiles = file.Directory.GetFiles("trace_*.log").OrderBy(e => e.LastWriteTime).ToList();
 
             if(dirFiles.Count > NB_LOG_ARCHIVE) {
-                var last = dirFiles.First();
-                last.Delete();
+                var oldest = dirFiles.First();
+                oldest.Delete();
             }
         }
 
