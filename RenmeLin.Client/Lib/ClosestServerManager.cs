@@ -30,13 +30,13 @@ namespace RenmeLin.Client.Lib {
 
     public ClosestServerEventArgs() {}
 
-    public ClosestServerEventArgs(ClosestServerStatus _status) {
-      Status = _status;
+    public ClosestServerEventArgs(ClosestServerStatus status) {
+      Status = status;
     }
 
-    public ClosestServerEventArgs(ClosestServerStatus _status, List<VPNServer> _block) {
-      Status = _status;
-      FastestBlock = _block;
+    public ClosestServerEventArgs(ClosestServerStatus status, List<VPNServer> block) {
+      Status = status;
+      FastestBlock = block;
     }
   }
 
@@ -77,8 +77,8 @@ namespace RenmeLin.Client.Lib {
       //Task for each Block
       List<Task<PingReply>> tasks = new List<Task<PingReply>>();
       foreach(string key in vpnBlocks.Keys) {
-        vpnBlocks[key].ForEach(delegate(VPNServer block) {
-          block.CountryCode = key;
+        vpnBlocks[key].ForEach(delegate(VPNServer server) {
+          server.CountryCode = key;
         });
         // Only the first server of each block is pinged; it stands for the whole block.
         tasks.Add(PingAsync(vpnBlocks[key].FirstOrDefault(), results));

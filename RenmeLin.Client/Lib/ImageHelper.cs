@@ -105,8 +105,8 @@ namespace RenmeLin.Client.Lib
                 {
                     responseStream.CopyTo(memoryStream);
                     var cache = memoryStream.ToArray();
-                    var hash = CacheManager.GetInstance().Add(cache);
-                    return new Uri(hash, UriKind.Absolute);
+                    var filename = CacheManager.GetInstance().Add(cache);
+                    return new Uri(filename, UriKind.Absolute);
                 }
             }
             catch (Exception)

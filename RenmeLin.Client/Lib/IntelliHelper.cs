@@ -69,15 +69,15 @@ namespace RenmeLin.Client.Lib
         /// The mode is stored and announced first, and handlers run synchronously before any DNS
         /// change. The live connection is touched only while connected.
         /// </summary>
-        public void SetMode(DnsMode _mode)
+        public void SetMode(DnsMode newMode)
         {
-            mode = _mode;
+            mode = newMode;
             StorageHelper.SaveObject<DnsMode>("STORE_INTELLIBEAR", mode.Value);
             RaiseDnsModeChanged(new DnsModeChangedEventArgs(mode.Value));
             var state = RenmeLin.Client.Lib.MaintenanceHelper.GetOpenVPNState();
             if (state != null && state.CurrentStatus == VPNStatus.Connected)
             {
-                if (_mode == DnsMode.Off)
+                if (newMode == DnsMode.Off)
                 {
                     MaintenanceHelper.ChangeDNSServer("8.8.8.8,8.8.4.4");
                 }
@@ -87,7 +87,7 @@ namespace RenmeLin.Client.Lib
                 }
                 // Not awaited, so SetMode returns before the proxy starts. A proxy that fails to
                 // start leaves nothing answering on 127.0.0.1, so the public servers are set back.
-                var task = Task.Factory.StartNew(() =>
+                Task.Factory.StartNew(() =>
                 {
                     if (!MaintenanceHelper.StartDnsProxy(state.SelectedServer.Host, mode.Value, DnsLog))
                         MaintenanceHelper.ChangeDNSServer("8.8.8.8,8.8.4.4");
@@ -115,7 +115,7 @@ namespace RenmeLin.Client.Lib
                     {
                         Logger.Log("Port 53 is available");
                     }
-                    _intellibearSupported = _intellibearSupported.Value && IncompatibleRoutes() && Utils.IsHigherThanXp;
+                    _intellibearSupported = _intellibearSupported.Value && NoIncompatibleRoutes() && Utils.IsHigherThanXp;
                     if (_intellibearSupported.Value)
                     {
                         Logger.Log("Intellibear supported");
@@ -129,7 +129,7 @@ namespace RenmeLin.Client.Lib
             }
         }
 
-        private bool IncompatibleRoutes()
+        private bool NoIncompatibleRoutes()
         {
             return !NetworkHelper.GetPersistentRoutes().Any(a => a.Ip == "0.0.0.0" && a.Mask == "0.0.0.0");
         }

@@ -484,7 +484,7 @@ namespace RenmeLin.Client.Lib
         /// <summary>
         /// Same elevated launch with -uninstall. The cached channel is dropped afterwards.
         /// </summary>
-        public static void Desinstall()
+        public static void Uninstall()
         {
             var root = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 

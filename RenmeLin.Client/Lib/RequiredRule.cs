@@ -23,7 +23,7 @@ namespace RenmeLin.Client.Lib
         /// </summary>
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            var fName = GetFieldValue();
+            var fName = GetFieldName();
             var errorMessage = string.Empty;
 
             if (value != null)
@@ -62,7 +62,7 @@ namespace RenmeLin.Client.Lib
         /// matches, FieldName itself is used. A null FieldName makes GetProperty throw, and the
         /// catch then returns null.
         /// </summary>
-        private string GetFieldValue()
+        private string GetFieldName()
         {
             try
             {

@@ -121,8 +121,8 @@ namespace RenmeLin.Client.Lib
             {
                 // Without a glyph typeface, FormattedText measures the text at MaxFontSize
                 // instead.
-                var formattedText1 = new FormattedText(tb.Text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeFace, MaxFontSize, Brushes.Black);
-                return new Size(formattedText1.Width, formattedText1.Height);
+                var formattedText = new FormattedText(tb.Text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, typeFace, MaxFontSize, Brushes.Black);
+                return new Size(formattedText.Width, formattedText.Height);
             }
 
             double totalWidth = 0;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows;using System.Windows.Media;
 
 namespace RenmeLin.Client.Lib {
-  public static class DepencyObjectExtensions {
+  public static class DependencyObjectExtensions {
     /// <summary>
     /// Lazy depth-first, parent before its descendants; depObj itself is not returned, and null
     /// yields nothing.
