@@ -10,19 +10,19 @@ namespace RenmeLin.Api {
 
   public class ConnectionHelper {
 
-    private int countFailedAttemps = 0;
+    private int countFailedAttempts = 0;
     private Action callback;
     private Action errorCallback;
-    public int MaxFailedAttemps { get; set; }
+    public int MaxFailedAttempts { get; set; }
 
     /// <summary>
     /// interval is in seconds, and attempts includes the first check. With 3 and 2, a check runs
     /// now, then ticks come at about 2 s and 4 s. errorCallback fires after the second failed tick.
     /// </summary>
-    public ConnectionHelper(Action _callback, Action _errorCallback, int interval = 2, int attempts = 3) {
-      MaxFailedAttemps = attempts;
-      callback = _callback;
-      errorCallback = _errorCallback;
+    public ConnectionHelper(Action callback, Action errorCallback, int interval = 2, int attempts = 3) {
+      MaxFailedAttempts = attempts;
+      this.callback = callback;
+      this.errorCallback = errorCallback;
 
       // On success, callback runs synchronously on the caller's thread and no timer starts.
       if (Utils.PingEvdaLix()) {
@@ -30,7 +30,7 @@ namespace RenmeLin.Api {
         return;
       }
 
-      countFailedAttemps++;
+      countFailedAttempts++;
 
       // The timer is created on the UI thread so its ticks run there.
       DispatcherHelper.CheckBeginInvokeOnUI(() => {
@@ -56,7 +56,7 @@ namespace RenmeLin.Api {
         }
         else {
           Logger.Log("no internet connection yet", Logger.LogType.Info);
-          if (Interlocked.Increment(ref countFailedAttemps) == MaxFailedAttemps) {
+          if (Interlocked.Increment(ref countFailedAttempts) == MaxFailedAttempts) {
             DispatcherHelper.CheckBeginInvokeOnUI(() => {
               if (!((DispatcherTimer)sender).IsEnabled) return;
               ((DispatcherTimer)sender).Stop();
