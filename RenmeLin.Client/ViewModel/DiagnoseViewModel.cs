@@ -47,7 +47,7 @@ namespace RenmeLin.Client.ViewModel
         /// <summary>
         /// Counts AuthFailure events during a connect attempt; see OnVPNStatusChangedEvent.
         /// </summary>
-        int _watingTB;
+        int _waitingTB;
         bool _cancel;
 
         DnsLog _oldDnsLog;
@@ -392,9 +392,9 @@ namespace RenmeLin.Client.ViewModel
                     // The first three failures are ignored (counter 0, 1, 2). The fourth turns the
                     // tunnel off if it is on, whose None event then moves past the step, or else
                     // moves past it at once.
-                    if (_watingTB < 3)
+                    if (_waitingTB < 3)
                     {
-                        _watingTB++;
+                        _waitingTB++;
                         return;
                     }
                     SendLog("EvdaLix connection Error");
@@ -621,7 +621,7 @@ namespace RenmeLin.Client.ViewModel
                         _oldDnsLog = IntelliHelper.GetInstance().DnsLog;
                         IntelliHelper.GetInstance().DnsLog = DnsLog.Verbose;
                         // Each connect attempt gets its own grace of three auth failures.
-                        _watingTB = 0;
+                        _waitingTB = 0;
                         Locator.MainViewModel.ToggleConnCommand.Execute(null);
 
                         // While connecting or registering, the VPN status events advance the

@@ -67,7 +67,6 @@ namespace RenmeLin.Client.ViewModel
         {
             try
             {
-                var locator = Application.Current.Resources["Locator"];
                 var logBody = MailBody == null ? "" : MailBody;
                 // Name is "feedback" plus the first six GUID characters, e.g. feedback3f9a1c.zip,
                 // in the app data directory.

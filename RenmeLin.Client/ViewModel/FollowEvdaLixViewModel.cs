@@ -65,14 +65,14 @@ namespace RenmeLin.Client.ViewModel
             {
                 // The shared locator is read from the application resources under the "Locator"
                 // key. That gives access to the signup state.
-                ViewModelLocator lb = System.Windows.Application.Current.Resources["Locator"] as ViewModelLocator;
+                ViewModelLocator locator = System.Windows.Application.Current.Resources["Locator"] as ViewModelLocator;
                 // The message is the same for both paths. Only the title and button text depend on
                 // the sign-in state.
                 WelcomeMessage = RenmeLin.Client.Ress.Strings.FollowEvdaLix;
 
                 // A user who has just signed in gets the follow title and a Next button. Everyone
                 // else gets the done title and a start-tunneling button.
-                if (lb.BoardingViewModel.SignupViewModel.HasSignedIn)
+                if (locator.BoardingViewModel.SignupViewModel.HasSignedIn)
                 {
                     WindowTitle = RenmeLin.Client.Ress.Strings.FollowEvdaLixTitle;
                     ButtonNext = Strings.Next;

@@ -200,8 +200,8 @@ namespace RenmeLin.Client.ViewModel
                     Utils.SafeSave("STORE_USER", Username);
                     Utils.SafeSave("STORE_PASS", Password);
 
-                    ViewModelLocator lb = System.Windows.Application.Current.Resources["Locator"] as ViewModelLocator;
-                    lb.PreferencesViewModel.LoadSettings();
+                    ViewModelLocator locator = System.Windows.Application.Current.Resources["Locator"] as ViewModelLocator;
+                    locator.PreferencesViewModel.LoadSettings();
 
                     // During onboarding, unless IsFirst is set, onboarding moves to its next step.
                     // Otherwise the login window closes and the main window opens.
@@ -229,11 +229,11 @@ namespace RenmeLin.Client.ViewModel
         /// unknown field name returns false and leaves the summary as it is. With focusIN true, a
         /// malformed email returns false without setting a message.
         /// </summary>
-        public bool ValidateLogin(string Field, bool focusIN = false)
+        public bool ValidateLogin(string field, bool focusIN = false)
         {
-            bool returnMethod = false;
+            bool isValid = false;
 
-            switch (Field)
+            switch (field)
             {
                 case PropertyUsername:
 
@@ -251,7 +251,7 @@ namespace RenmeLin.Client.ViewModel
                         // The summary is cleared only if it holds the invalid-email message. Other
                         // messages, such as server errors, are kept.
                         ValidationSummary = (ValidationSummary == Ress.Strings.InvalidEmailAddress) ? string.Empty : ValidationSummary;
-                        returnMethod = true;
+                        isValid = true;
                     }
                     break;
                 case PropertyPassword:
@@ -265,12 +265,12 @@ namespace RenmeLin.Client.ViewModel
                         // Only the required-password message is cleared here, so other messages
                         // stay.
                         ValidationSummary = (ValidationSummary == Ress.Strings.RequiredPassword) ? string.Empty : ValidationSummary;
-                        returnMethod = true;
+                        isValid = true;
                     }
                     break;
             }
 
-            return returnMethod;            
+            return isValid;            
         }
     }
 }

@@ -39,7 +39,7 @@ namespace RenmeLin.Client.ViewModel
     public class MainViewModel : ViewModelBase
     {
         public const string PropertyRegisteredUser = "RegisteredUser";
-        public const string AppMessageStatus = "AppMessage";
+        public const string PropertyAppMessage = "AppMessage";
         public const string PropertyStatus = "Status";
         public const string PropertyIsNotifications = "IsNotifications";
         public const string PropertyIsPrivacy = "IsPrivacy";
@@ -91,10 +91,10 @@ namespace RenmeLin.Client.ViewModel
                     }
                     else
                     {
-                        var countryCode = Countries.FirstOrDefault(a => a.Code == SelectedCountry.Code);
-                        if (countryCode != SelectedCountry)
+                        var country = Countries.FirstOrDefault(a => a.Code == SelectedCountry.Code);
+                        if (country != SelectedCountry)
                         {
-                            SelectedCountry = countryCode;
+                            SelectedCountry = country;
                         }
                     }
                 }
@@ -142,7 +142,7 @@ namespace RenmeLin.Client.ViewModel
                 if (_appMessage != value)
                 {
                     _appMessage = value;
-                    RaisePropertyChanged(AppMessageStatus);
+                    RaisePropertyChanged(PropertyAppMessage);
                 }
             }
         }

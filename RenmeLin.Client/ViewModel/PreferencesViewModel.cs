@@ -300,7 +300,6 @@ namespace RenmeLin.Client.ViewModel
             try
             {
                 string username = Utils.SafeRestore("STORE_USER");
-                ProtectedSettings settings;
 
                 if (!String.IsNullOrWhiteSpace(username))
                 {
@@ -326,8 +325,7 @@ namespace RenmeLin.Client.ViewModel
 
                                 mem.Write(data, 0, data.Length);
                                 mem.Seek(0, System.IO.SeekOrigin.Begin);
-                                settings = ((ProtectedSettings)bnFormatter.Deserialize(mem));
-                                return settings;
+                                return (ProtectedSettings)bnFormatter.Deserialize(mem);
                             }
 
                         }
@@ -602,9 +600,9 @@ namespace RenmeLin.Client.ViewModel
 
             foreach (string checker in charCheck)
             {
-                int reslutIndex = domain.IndexOf(checker);
-                if (reslutIndex != -1 && reslutIndex < index)
-                    index = reslutIndex;
+                int resultIndex = domain.IndexOf(checker);
+                if (resultIndex != -1 && resultIndex < index)
+                    index = resultIndex;
                 
             }
             

@@ -23,7 +23,7 @@ namespace RenmeLin.Client.ViewModel
     {
         public static string PropertyValidationSummary = "ValidationSummary";
         public const string PropertyPasswordStrength = "PasswordStrength";
-        public const string PropertyUser = "NewUser";
+        public const string PropertyNewUser = "NewUser";
         public const string PropertyPasswordHint = "PasswordHint";
 
         #region Variables
@@ -97,7 +97,7 @@ namespace RenmeLin.Client.ViewModel
                 if (_newUser != value)
                 {
                     _newUser = value;
-                    RaisePropertyChanged(PropertyUser);
+                    RaisePropertyChanged(PropertyNewUser);
                 }
             }
         }

@@ -60,8 +60,8 @@ namespace RenmeLin.Client.ViewModel
             // RegisteredUser must not be null.
             ViewLoadedCommand = new RelayCommand(() =>
                 {
-                    ViewModelLocator Locator = Application.Current.Resources["Locator"] as ViewModelLocator;
-                    mainViewModel = Locator.MainViewModel;
+                    ViewModelLocator locator = Application.Current.Resources["Locator"] as ViewModelLocator;
+                    mainViewModel = locator.MainViewModel;
                     TwitterID = mainViewModel.RegisteredUser.TwitterId;
                 });
 
