@@ -135,7 +135,6 @@ namespace RenmeLin.Client.Views
                                 VPNServer serverLoc = locator.MainViewModel.RegisteredUser.OrderedFastestServers.FirstOrDefault<VPNServer>();
                                 if (serverLoc != null)
                                 {
-                                    var all_cultures = System.Globalization.CultureInfo.GetCultures(System.Globalization.CultureTypes.SpecificCultures);
                                     // RegionInfo throws ArgumentException when CountryCode is not
                                     // a valid region name.
                                     var regionInfo = new System.Globalization.RegionInfo(serverLoc.CountryCode);
@@ -164,8 +163,8 @@ namespace RenmeLin.Client.Views
                             txtConnectionJoke.Text = String.Format(Ress.Strings.BrowsingCountry, locator.MainViewModel.SelectedCountry.Name);
                         }
                     }
-                    Uri imgSplash = await ImageHelper.GetInstance().GetAlert(locator.MainViewModel.SelectedCountry.Code);
-                    connectedImg.Source = new BitmapImage(imgSplash);
+                    Uri imgAlert = await ImageHelper.GetInstance().GetAlert(locator.MainViewModel.SelectedCountry.Code);
+                    connectedImg.Source = new BitmapImage(imgAlert);
                 }
                 else
                 {
