@@ -381,12 +381,12 @@ namespace RenmeLin.Client
                 Logger.Log("Configure HockeyApp", Logger.LogType.Init);
                 // Crash reports carry the stored user name as contact, or "unknown" when none is
                 // stored.
-                var test = Utils.SafeRestore("STORE_USER");
-                if (string.IsNullOrWhiteSpace(test))
+                var contact = Utils.SafeRestore("STORE_USER");
+                if (string.IsNullOrWhiteSpace(contact))
                 {
-                    test = "unknown";
+                    contact = "unknown";
                 }
-                HockeyClient.Current.Configure("YOUR_HOCKEYAPP_APP_ID").SetContactInfo(test, test);
+                HockeyClient.Current.Configure("YOUR_HOCKEYAPP_APP_ID").SetContactInfo(contact, contact);
                 var hockeyClient = HockeyClient.Current as HockeyClient;
                 IEnumerable<string> crashes = await hockeyClient.GetCrashFileNamesAsync();
                 Logger.Log("Nb crashes: " + crashes.Count(), Logger.LogType.Init);
