@@ -1541,11 +1541,11 @@ namespace RenmeLin.Client.ViewModel
                 // The text after the first ':' is read as "read,write" byte counts. Example:
                 // "x:1000,2000" gives read 1000, write 2000, total 3000. A message without a
                 // comma, or with a non-numeric part, makes Int64.Parse or the index throw.
-                var split1 = byteCount.Substring(byteCount.IndexOf(':') + 1);
-                var split2 = split1.Split(',');
+                var counts = byteCount.Substring(byteCount.IndexOf(':') + 1);
+                var parts = counts.Split(',');
 
-                var readCount = Int64.Parse(split2[0]);
-                var writeCount = Int64.Parse(split2[1]);
+                var readCount = Int64.Parse(parts[0]);
+                var writeCount = Int64.Parse(parts[1]);
 
                 var totalByteCount = readCount + writeCount;
 
