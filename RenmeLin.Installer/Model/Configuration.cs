@@ -41,7 +41,7 @@ namespace RenmeLin.Installer.Model
         private string _spaceRequired = "debug";
 
         public event PropertyChangedEventHandler PropertyChanged;
-        public event EventHandler<InstallationEventAgrs> InstallationProgress;
+        public event EventHandler<InstallationEventArgs> InstallationProgress;
 
         public Configuration()
         {
@@ -177,7 +177,7 @@ namespace RenmeLin.Installer.Model
         {
             if (InstallationProgress != null)
             {
-                InstallationProgress(this, new InstallationEventAgrs(percentage, duration));
+                InstallationProgress(this, new InstallationEventArgs(percentage, duration));
             }
         }
 

@@ -30,7 +30,7 @@ namespace RenmeLin.Installer.UserControls
             if (config != null) config.InstallationProgress += vm_InstallationProgress;
         }
 
-        private void vm_InstallationProgress(object sender, InstallationEventAgrs e)
+        private void vm_InstallationProgress(object sender, InstallationEventArgs e)
         {
             // The progress bar is only touched on this control's dispatcher.
             Dispatcher.BeginInvoke((Action) (() =>

@@ -5,7 +5,7 @@ namespace RenmeLin.Installer.Model
     /// <summary>
     /// Event data carrying a progress percentage and a duration.
     /// </summary>
-    public class InstallationEventAgrs : EventArgs
+    public class InstallationEventArgs : EventArgs
     {
         public int Percentage { get; private set; }
         public TimeSpan Duration { get; private set; }
@@ -14,7 +14,7 @@ namespace RenmeLin.Installer.Model
         /// Both values are stored unchecked, so a percentage outside 0–100 passes through, and both
         /// are read-only afterwards.
         /// </summary>
-        public InstallationEventAgrs(int percentage, TimeSpan duration)
+        public InstallationEventArgs(int percentage, TimeSpan duration)
         {
             Percentage = percentage;
             Duration = duration;
