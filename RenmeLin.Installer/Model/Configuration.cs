@@ -254,7 +254,7 @@ namespace RenmeLin.Installer.Model
             Bootstrapper.Current.ExecuteMsiMessage += Install_ExecuteMsiMessage;
             // These variables are set before Plan so that the engine has them when it plans.
             Bootstrapper.Current.Engine.StringVariables["CustomInstallFolder"] = InstallPath;
-            Bootstrapper.Current.Engine.StringVariables["BootstrapperPath"] = GetBoostrapperPath();
+            Bootstrapper.Current.Engine.StringVariables["BootstrapperPath"] = GetBootstrapperPath();
             Bootstrapper.Current.Engine.Plan(_currentAction);
             SendUIMessage(Strings.UnboxingBear);
             // The percentages are fixed milestones, not measured progress. Plan returns before
@@ -368,7 +368,7 @@ namespace RenmeLin.Installer.Model
             _currentAction = LaunchAction.Install;
             Bootstrapper.Current.ExecuteMsiMessage += Update_ExecuteMsiMessage;
             Bootstrapper.Current.Engine.StringVariables["CustomInstallFolder"] = InstallPath;
-            Bootstrapper.Current.Engine.StringVariables["BootstrapperPath"] = GetBoostrapperPath();
+            Bootstrapper.Current.Engine.StringVariables["BootstrapperPath"] = GetBootstrapperPath();
             Bootstrapper.Current.Engine.StringVariables["CustomTempFolder"] = TempFolder;
             Bootstrapper.Current.Engine.Plan(_currentAction);
             SendUIMessage(Strings.UnboxingBear);
@@ -493,23 +493,23 @@ namespace RenmeLin.Installer.Model
             Logger.Log(message);
         }
 
-        private string GetBoostrapperPath()
+        private string GetBootstrapperPath()
         {
             try
             {
                 // This gives CommonApplicationData\Package Cache\<id>\<OutputName>. On any error
                 // "" is returned.
-                string path = string.Format("{0}\\Package Cache\\{1}\\{2}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GetBoostrapperId(), Bootstrapper.Current.Engine.StringVariables["OutputName"]);
+                string path = string.Format("{0}\\Package Cache\\{1}\\{2}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GetBootstrapperId(), Bootstrapper.Current.Engine.StringVariables["OutputName"]);
                 return path;
             }
             catch (Exception ex)
             {
-                Logger.Log("Error GetBoostrapperPath: " + ex.Message);
+                Logger.Log("Error GetBootstrapperPath: " + ex.Message);
             }
             return "";
         }
 
-        private string GetBoostrapperId()
+        private string GetBootstrapperId()
         {
             Guid guid = Guid.NewGuid();
             string location = GetType().Assembly.Location;
