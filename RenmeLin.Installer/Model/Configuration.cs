@@ -499,8 +499,7 @@ namespace RenmeLin.Installer.Model
             {
                 // This gives CommonApplicationData\Package Cache\<id>\<OutputName>. On any error
                 // "" is returned.
-                string path = string.Format("{0}\\Package Cache\\{1}\\{2}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GetBootstrapperId(), Bootstrapper.Current.Engine.StringVariables["OutputName"]);
-                return path;
+                return string.Format("{0}\\Package Cache\\{1}\\{2}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), GetBootstrapperId(), Bootstrapper.Current.Engine.StringVariables["OutputName"]);
             }
             catch (Exception ex)
             {
