@@ -30,7 +30,7 @@ namespace RenmeLin.Installer.UserControls
         /// <summary>
         /// The Help button calls this. It does nothing when DataContext is not a Configuration.
         /// </summary>
-        private void Next_Click(object sender, RoutedEventArgs e)
+        private void Help_Click(object sender, RoutedEventArgs e)
         {
             var config = DataContext as Configuration;
             if (config != null) config.Help();
