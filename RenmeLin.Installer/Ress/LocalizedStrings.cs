@@ -3,13 +3,13 @@ namespace RenmeLin.Installer.Ress {
         /// <summary>
         /// Static, so every LocalizedStrings instance returns the same Strings object.
         /// </summary>
-        private static Strings resource1 = new Strings();
+        private static Strings strings = new Strings();
 
         public LocalizedStrings() {
         }
 
         public Strings Strings {
-            get { return resource1; }
+            get { return strings; }
         }
     }
 }
