@@ -22,8 +22,7 @@ namespace RenmeLin.Installer.Model
     public class Configuration : INotifyPropertyChanged
     {
         /// <summary>
-        /// These file names are appended straight to the install folder, so that folder path must
-        /// end with a backslash.
+        /// These file names are joined to the install folder with Path.Combine.
         /// </summary>
         public const string DOMAIN_INCLUSION = "domains.txt";
         public const string DOMAIN_EXCLUSION = "domainsEx.txt";
