@@ -23,10 +23,7 @@ using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Remoting.Proxies;
-using System.Windows;
 using System.Linq.Expressions;
-using System.Reflection;
-using System.Linq;
 using System.Windows.Media.Animation;
 
 namespace RenmeLin.Client.ViewModel
