@@ -44,28 +44,28 @@ namespace RenmeLin.Client.Lib
                 // Lock-free add. If another thread swaps the delegate between the read and
                 // CompareExchange, the loop retries, so concurrent subscriptions are not lost.
                 var handler = _vpnDisconnected;
-                VPNDisconnectedEventHandler handler2;
+                VPNDisconnectedEventHandler original;
                 do
                 {
-                    handler2 = handler;
-                    VPNDisconnectedEventHandler value2 = (VPNDisconnectedEventHandler)Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<VPNDisconnectedEventHandler>(ref _vpnDisconnected, value2, handler2);
+                    original = handler;
+                    VPNDisconnectedEventHandler updated = (VPNDisconnectedEventHandler)Delegate.Combine(original, value);
+                    handler = System.Threading.Interlocked.CompareExchange<VPNDisconnectedEventHandler>(ref _vpnDisconnected, updated, original);
                 }
-                while ((object)handler != handler2);
+                while ((object)handler != original);
             }
             remove
             {
                 // Same retry loop as add, so a concurrent add is never overwritten by this
                 // removal.
                 var handler = _vpnDisconnected;
-                VPNDisconnectedEventHandler handler2;
+                VPNDisconnectedEventHandler original;
                 do
                 {
-                    handler2 = handler;
-                    VPNDisconnectedEventHandler value2 = (VPNDisconnectedEventHandler)Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange<VPNDisconnectedEventHandler>(ref _vpnDisconnected, value2, handler2);
+                    original = handler;
+                    VPNDisconnectedEventHandler updated = (VPNDisconnectedEventHandler)Delegate.Remove(original, value);
+                    handler = System.Threading.Interlocked.CompareExchange<VPNDisconnectedEventHandler>(ref _vpnDisconnected, updated, original);
                 }
-                while ((object)handler != handler2);
+                while ((object)handler != original);
             }
         }
         private static void OnVPNDisconnected()
